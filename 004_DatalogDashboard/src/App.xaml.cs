@@ -1,0 +1,69 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+namespace DatalogDashboard
+{
+    public partial class App : Application
+    {
+        private bool _contentLoaded;
+
+        private void Application_DispatcherUnhandledException(object sender,
+            DispatcherUnhandledExceptionEventArgs e)
+        {
+        }
+
+        public void DisableEditing(object sender, EventArgs e)
+        {
+            TextBox feedbackText = (TextBox) sender;
+            if (feedbackText == null)
+            {
+                return;
+            }
+
+            feedbackText.Focusable = false;
+            feedbackText.Style = (Style) FindResource("HiddenTextBoxDisabled");
+        }
+
+        public void EnableEditing(object sender, EventArgs e)
+        {
+            TextBox feedbackText = (TextBox) sender;
+            if (feedbackText == null)
+            {
+                return;
+            }
+
+            feedbackText.Style = (Style) FindResource("HiddenTextBoxEnabled");
+            feedbackText.Focusable = true;
+            feedbackText.Focus();
+        }
+
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+
+            _contentLoaded = true;
+            StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
+            Uri resourceLocater = new Uri("/DatalogDashboard;component/app.xaml", UriKind.Relative);
+            LoadComponent(this, resourceLocater);
+        }
+
+        [STAThread]
+        [DebuggerNonUserCode]
+        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+        public static void Main()
+        {
+            App app = new App();
+            app.InitializeComponent();
+            app.Run();
+        }
+    }
+}
