@@ -99,4 +99,20 @@ namespace EHXDecoder
             set;
         }
     }
+
+    [GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+    [SerializableAttribute()]
+    [DebuggerStepThroughAttribute()]
+    [DesignerCategoryAttribute("code")]
+    [XmlTypeAttribute(AnonymousType=true)]
+    public class ehxdataTargetconf {
+    }
+
+    [GeneratedCodeAttribute("xsd", "4.0.30319.1")]
+    [SerializableAttribute()]
+    [DebuggerStepThroughAttribute()]
+    [DesignerCategoryAttribute("code")]
+    [XmlTypeAttribute(AnonymousType=true)]
+    public class ehxdataKeys {
+    }
 }
