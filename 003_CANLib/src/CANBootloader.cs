@@ -322,7 +322,7 @@ namespace CANLib
             // password or seed reply is sent.
             UInt16[] data = { 0x1, 0x1, 0x1, 0x1 };
             xteaEncode16(data, 4);
-            if ((data[0] != 0x8D36) || (data[1] != 0x36C2) || (data[2] != 0xA12F) || (data[3] != 0x433A))
+            if ((data[0] != 0x8D36) || (data[1] != 0x36C2) || (data[2] != 0xA12F) || (data[3] != 0x4342))
             {
                 ExitCleanly("Problem with xTea Encryption");
             }
