@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-namespace BACDoor
+namespace Datalogging
 {
-    interface ISniffable
+    public interface ISniffable
     {
         void Sniff();
     }
@@ -11,7 +11,7 @@ namespace BACDoor
 
 namespace BACDoor.Datalogging
 {
-    interface IDataloggable
+    public interface IDataloggable
     {
         bool IsLocked { get; set; }
         bool IsDatalogActive { get; set; }

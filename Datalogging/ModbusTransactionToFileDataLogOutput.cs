@@ -4,8 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using BACDoor.Datalogging;
 
-namespace BACDoor.Datalogging
+namespace Datalogging
 {
     public class ModbusTransactionToFileDataLogOutput:IModbusTransactionDataLogOutput, IDisposable
     {
@@ -16,6 +17,10 @@ namespace BACDoor.Datalogging
         private static TextWriter tw;
         private FileInfo f;
         public Action<string, TextWriter> OutputDelegate { get; set; }
+        /// <summary>
+        /// Receives each value written to the log, named from the lookup.
+        /// </summary>
+        public Action<ModbusLogTriplet> MailboxDelegate { get; set; }
         private readonly double scanRate;
         private List<ModbusLogTriplet> backlog=new List<ModbusLogTriplet>();
         private readonly Dictionary<string, List<ModbusLogTriplet>> mailBoxes=new Dictionary<string, List<ModbusLogTriplet>>();
@@ -146,6 +151,15 @@ namespace BACDoor.Datalogging
             return val;
         }
 
+        /// <summary>
+        /// The lookup's name for the register, or the address as text where the lookup has none.
+        /// </summary>
+        private string GetName(int address)
+        {
+            var sel = plookup?.FirstOrDefault(g => g.Address == address);
+            return string.IsNullOrEmpty(sel?.Name) ? address.ToString() : sel.Name;
+        }
+
         private void DumpMailBoxLine(string line, TextWriter writer)
         {
             writer.WriteLine(line);
@@ -160,10 +174,12 @@ namespace BACDoor.Datalogging
             sb.Append(";");
             // Ordering by key keeps data columns aligned with the header; the order is by string,
             // so "10;5" sorts before "2;5".
+            var logged = new List<ModbusLogTriplet>();
             foreach (var kvp in mailBoxes.OrderBy(g=>g.Key))
             {
                 // Each column shows the oldest value still held, then trims to one, so a register
                 // not refreshed repeats its last value.
+                logged.Add(kvp.Value[0]);
                 sb.Append(kvp.Value[0].Value);
                 sb.Append(";");
                 while(kvp.Value.Count>1)
@@ -174,6 +190,11 @@ namespace BACDoor.Datalogging
                 if (DateTime.Now >= lastWrite + TimeSpan.FromMilliseconds(scanRate))
                 {
                     OutputDelegate.Invoke(sb.ToString().TrimEnd(';'), tw);
+                    foreach (var triplet in logged)
+                    {
+                        triplet.Name = GetName(triplet.Address);
+                        MailboxDelegate?.Invoke(triplet);
+                    }
                     lastWrite = DateTime.Now;
                 }
                     
@@ -265,8 +286,9 @@ namespace BACDoor.Datalogging
 
     }
 
-    class ModbusLogTriplet
+    public class ModbusLogTriplet
     {
+        public string Name { get; set; }
         public int Address { get; set; }
         public int Modbus { get; set; }
         public double Value { get; set; }
