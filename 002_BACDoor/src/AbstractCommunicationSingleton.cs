@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using ParameterController;
+using SerializableParameter = BACDoor.ParameterController.SerializableParameter;
 using System.Xml.Serialization;
 
 namespace BACDoor {

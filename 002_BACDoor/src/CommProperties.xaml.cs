@@ -142,13 +142,13 @@ namespace BACDoor
             CommunicationSingleton.CommunicationProtocol =
                 (string.Compare(System.Configuration.ConfigurationManager.AppSettings["EnableMockCommunicationObject"],
                         "true", StringComparison.OrdinalIgnoreCase) == 0
-                     ? CommunicationSingleton.CommunicationProtocolEnum.MockCommunication
+                     ? CommunicationSingleton.CommunicationProtocolEnum.Mock
                      : string.Compare(
                             System.Configuration.ConfigurationManager.AppSettings[
                                 "EnableCANCommunicationObject"], "true",
                             StringComparison.OrdinalIgnoreCase) == 0
-                           ? CommunicationSingleton.CommunicationProtocolEnum.CANCommunication
-                           : CommunicationSingleton.CommunicationProtocolEnum.ModbusCommunication);
+                           ? CommunicationSingleton.CommunicationProtocolEnum.CAN
+                           : CommunicationSingleton.CommunicationProtocolEnum.Modbus);
         }
 
         private void BaudComboBoxSelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -142,6 +142,31 @@ namespace BACDoor
         /// </summary>
         private void enableTransactionDatalog()
         {
+            var toFileDataLogOutput = CreateFileDataLogOutput(this);
+
+            _tracker = new ModbusTransactionTracker();
+            _logger  = new ModbusCompletedTransactionLogger();
+            // The tracker turns raw traffic and errors into completed transactions. The logger
+            // only receives finished ones, and lock changes are passed on through
+            // SnifferLockChanged to IsLocked.
+            _tracker.SnifferLockChanged += updateLockStatus;
+            CommunicationActivityEvent  += _tracker.HandleModbusCommEvent;
+            CommunicationErrorEvent     += _tracker.HandleModbusErrorEvent;
+            _tracker.ModbusTransactionCompleted += _logger
+               .HandleModbusTransactionEvent;
+
+            _datalogOutputs.Add(toFileDataLogOutput);
+
+            _logger.AddDataLogger(toFileDataLogOutput);
+        }
+
+        /// <summary>
+        /// The CSV file output with the dictionary's names, scales and units, handing each logged
+        /// value to the link's DatalogOutputDelegate.
+        /// </summary>
+        internal static global::Datalogging.ModbusTransactionToFileDataLogOutput CreateFileDataLogOutput(
+            AbstractCommunicationSingleton link)
+        {
             var parameterList =
                 new List<global::Datalogging.ParameterDescriptionLookup>();
 
@@ -168,29 +193,16 @@ namespace BACDoor
                 parameterList.Add(parameter);
             }
 
-            _tracker = new ModbusTransactionTracker();
-            _logger  = new ModbusCompletedTransactionLogger();
-            // The tracker turns raw traffic and errors into completed transactions. The logger
-            // only receives finished ones, and lock changes are passed on through
-            // SnifferLockChanged to IsLocked.
-            _tracker.SnifferLockChanged += updateLockStatus;
-            CommunicationActivityEvent  += _tracker.HandleModbusCommEvent;
-            CommunicationErrorEvent     += _tracker.HandleModbusErrorEvent;
-            _tracker.ModbusTransactionCompleted += _logger
-               .HandleModbusTransactionEvent;
-
             // The polling rate is taken from the current active object, not from this instance. A
             // ScanRate that does not parse uses the output's default constructor.
             var toFileDataLogOutput = double.TryParse(Object().ScanRate, out var pollingRate)
                 ? new global::Datalogging.ModbusTransactionToFileDataLogOutput(parameterList, pollingRate)
                 : new global::Datalogging.ModbusTransactionToFileDataLogOutput(parameterList);
 
-            if (DatalogOutputDelegate != null)
-                toFileDataLogOutput.MailboxDelegate += DatalogOutputDelegate;
+            if (link.DatalogOutputDelegate != null)
+                toFileDataLogOutput.MailboxDelegate += link.DatalogOutputDelegate;
 
-            _datalogOutputs.Add(toFileDataLogOutput);
-
-            _logger.AddDataLogger(toFileDataLogOutput);
+            return toFileDataLogOutput;
         }
 
         /// <summary>
@@ -296,10 +308,12 @@ namespace BACDoor
 
         /// <summary>
         /// Frame format is fixed at 8 data bits, no parity, one stop bit. The address argument is
-        /// not used here, and a non-numeric baud throws FormatException.
+        /// the node address of every later read and write; a non-numeric baud or address throws
+        /// FormatException.
         /// </summary>
         public override void Open(string port, string baud, string address)
         {
+            Address = Convert.ToByte(address);
             _modBus.Open(port, Convert.ToInt32(baud), 8, Parity.None,
                 StopBits.One);
         }

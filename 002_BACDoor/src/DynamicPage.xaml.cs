@@ -13,9 +13,6 @@ using System.Windows.Media;
 using SoldaLin;
 using Datalogging;
 using Microsoft.Win32;
-using BACDoor.Annotations;
-using BACDoor.Extensions;
-using BACDoor.Parameters_and_Related;
 
 namespace BACDoor
 {

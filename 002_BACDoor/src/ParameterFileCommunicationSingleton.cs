@@ -9,7 +9,7 @@ namespace BACDoor
     using System.IO;
     using System.Xml.Serialization;
 
-    using ParameterController;
+    using SerializableParameter = BACDoor.ParameterController.SerializableParameter;
 
     /// <summary>
     /// Not the full communication singleton; used for parameter read/write from a file

@@ -16,7 +16,6 @@ namespace BACDoor
     using EngineeringGui;
     using log4net;
     using Microsoft.Win32;
-    using PythonEngine;
 
     public partial class Window1 : Window
     {
