@@ -59,9 +59,18 @@ public void FileOpen() {
 			}
 		}
 
+		/// <summary>
+		/// Loads a dictionary in the form of the program's dictionary file and keeps it as the
+		/// configuration.
+		/// </summary>
 		public void LoadObjectDictionary(string sFilename)
 		{
-			
+			using (var reader = new StreamReader(sFilename))
+			{
+				var entity = (XmlApplicationConfiguration.InternalAppEntity)new XmlSerializer(typeof(XmlApplicationConfiguration.InternalAppEntity)).Deserialize(reader);
+				PModel.ParameterDescriptions = entity.Parameters;
+				ConfigurationController.SaveParametersToConfiguration(entity.Parameters);
+			}
 		}
 
 		internal void EnterBootLoader()

@@ -333,12 +333,12 @@ namespace BACDoor
         }
 
         /// <summary>
-        /// Reads the final "value" variable and posts it back. A sender that is not an
-        /// UpgradeEngine throws at the cast; only a null sender returns early.
+        /// Reads the final "value" variable and posts it back. Other engines, such as a script run
+        /// from the File menu, are ignored.
         /// </summary>
         private static void EngineScriptDone(object o)
         {
-            var engine = (UpgradeEngine)o;
+            var engine = o as UpgradeEngine;
             if (engine == null)
                 return;
 

@@ -88,6 +88,9 @@ namespace BACDoor
                 // Hooks the port list refresh to Windows device-change notifications that WndProc
                 // raises.
                 this.PortEnumerationEvent += this.ComProperties.ComModel.OnPortEnumerationEvent;
+
+                // Parameter pages are made by DynamicAccordian's tab template.
+                EventManager.RegisterClassHandler(typeof(DynamicPage), LoadedEvent, new RoutedEventHandler(this.DynamicPageLoaded));
             }
             catch (Exception e)
             {
@@ -730,8 +733,28 @@ namespace BACDoor
         {
         }
 
+        /// <summary>
+        /// Runs a Python script picked by the user and shows its output.
+        /// </summary>
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
+            CommandResults results = new CommandResults();
+            PythonEngine.PythonEngine.OutputTextWriterRedirect = new TextBoxStreamWriter(results.CommandOutput);
+            PythonEngine.PythonEngine.OutputRedirect = new PythonStream(results.CommandOutput);
+            if (this.pController.RunFileDialogAction(
+                file => new PythonEngine.PythonEngine().RunScripts(new[] { new PythonEngine.FileSystemScript { TestScript = System.IO.File.ReadAllText(file) } }),
+                "Python scripts (*.py)|*.py|All files (*.*)|*.*"))
+            {
+                results.ShowDialog();
+            }
+        }
+
+        /// <summary>
+        /// Registers each parameter page as it is made, so the bootloader paths stop its polling.
+        /// </summary>
+        private void DynamicPageLoaded(object sender, RoutedEventArgs e)
+        {
+            this.tabDictionary[sender.GetHashCode()] = (DynamicPage)sender;
         }
     }
 
