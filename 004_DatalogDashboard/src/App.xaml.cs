@@ -9,8 +9,6 @@ namespace DatalogDashboard
 {
     public partial class App : Application
     {
-        private bool _contentLoaded;
-
         private void Application_DispatcherUnhandledException(object sender,
             DispatcherUnhandledExceptionEventArgs e)
         {
@@ -39,31 +37,6 @@ namespace DatalogDashboard
             feedbackText.Style = (Style) FindResource("HiddenTextBoxEnabled");
             feedbackText.Focusable = true;
             feedbackText.Focus();
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-
-            _contentLoaded = true;
-            StartupUri = new Uri("MainWindow.xaml", UriKind.Relative);
-            Uri resourceLocater = new Uri("/DatalogDashboard;component/app.xaml", UriKind.Relative);
-            LoadComponent(this, resourceLocater);
-        }
-
-        [STAThread]
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public static void Main()
-        {
-            App app = new App();
-            app.InitializeComponent();
-            app.Run();
         }
     }
 }

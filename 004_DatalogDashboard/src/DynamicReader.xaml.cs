@@ -13,9 +13,6 @@ namespace DatalogDashboard
 {
     public partial class DynamicReader : UserControl, IComponentConnector, IStyleConnector
     {
-        internal ListView DisplayOnlyGrid;
-        private bool _contentLoaded;
-
         public DynamicReader()
         {
             this.InitializeComponent();
@@ -55,46 +52,6 @@ namespace DatalogDashboard
                 parameter.Description.BitField.Count() > 15 - characterIndexFromPoint)
             {
                 tb.ToolTip = parameter.Description.BitField[15 - characterIndexFromPoint];
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (this._contentLoaded)
-            {
-                return;
-            }
-
-            this._contentLoaded = true;
-            Uri resourceLocater = new Uri("/DatalogDashboard;component/dynamicreader.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 2)
-            {
-                this.DisplayOnlyGrid = (ListView) target;
-            }
-            else
-            {
-                this._contentLoaded = true;
-            }
-        }
-
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IStyleConnector.Connect(int connectionId, object target)
-        {
-            if (connectionId == 1)
-            {
-                ((TextBox) target).MouseMove += this.ValueMouseMove;
             }
         }
     }
