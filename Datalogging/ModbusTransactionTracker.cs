@@ -98,8 +98,7 @@ namespace BACDoor.Datalogging
 
             if (buffer.Count < length)
                 return 0;
-            ushort crc = ModBus.Crc(buffer, length - 2);
-            return buffer[length - 2] == (byte)crc && buffer[length - 1] == (byte)(crc >> 8) ? length : -1;
+            return ModBus.CrcHolds(buffer, length) ? length : -1;
         }
 
         private void takeFrame(byte[] frame)

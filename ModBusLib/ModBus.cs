@@ -132,6 +132,14 @@ namespace ModBusLib
         }
 
         /// <summary>
+        /// Whether the first length bytes end in the CRC of the bytes before it, low byte first.
+        /// </summary>
+        public static bool CrcHolds(IList<byte> frame, int length)
+        {
+            return Crc(frame, length - 2) == (ushort)(frame[length - 2] | (frame[length - 1] << 8));
+        }
+
+        /// <summary>
         /// Sends the request with its CRC and reads the reply: replyLength bytes, or 5 for an
         /// exception reply. Returns null, after raising ModbusErrorEvent, when it fails.
         /// </summary>
@@ -174,8 +182,7 @@ namespace ModBusLib
                 }
             }
 
-            ushort replyCrc = (ushort)(reply[replyLength - 2] | (reply[replyLength - 1] << 8));
-            if (Crc(reply, replyLength - 2) != replyCrc)
+            if (!CrcHolds(reply, replyLength))
             {
                 fail(new ModBusCommErrorArgs { CRCFail = true });
                 return null;
