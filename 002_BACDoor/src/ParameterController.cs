@@ -375,15 +375,14 @@ public void FileOpen() {
 						// the batch.
 						while (j < 64 && i < plist.Count)
 						{
-							chunk[j] = short.Parse(plist[i].Value);
-							i++;
-							// The value at a gap is already in chunk[j] and i has moved past it,
-							// but j is not counted, so that entry is not written in this batch.
-							// For example, addresses 10,11,13 write 10..11 as one block of 2.
-							if (short.Parse(plist[i - 1].Address) - (short)j != address)
+							// The entry at a gap starts the next batch: addresses 10,11,13 write
+							// 10..11 as one block of 2, then 13.
+							if (short.Parse(plist[i].Address) - (short)j != address)
 							{
 								break;
 							}
+							chunk[j] = short.Parse(plist[i].Value);
+							i++;
 							j++;
 						}
 						try
