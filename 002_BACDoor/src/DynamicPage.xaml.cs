@@ -36,6 +36,9 @@ namespace BACDoor
 			ParameterReorderEvent += pageParameterReorderEvent;
             CommunicationSingleton.OpenStatusChanged += handleConnectionEvent;
 			Dispatcher.ShutdownStarted += dpageUnloaded;
+			// The tab control shows this one page for every group, so a poll stops when the
+			// group changes, as it does when the page is hidden.
+			DataContextChanged += (sender, e) => StopPoll();
 		}
 
 		private void handleConnectionEvent(object sender, EventArgs e)
