@@ -114,7 +114,7 @@ namespace BACDoor.Datalogging
                     Count = (frame[4] << 8) | frame[5]
                 };
                 if (function == 16)
-                    pending.Values = registerValues(frame, 7, pending.Count);
+                    pending.Values = ModBus.RegisterValues(frame, 7, pending.Count);
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace BACDoor.Datalogging
             if (function == 16 && ((frame[2] << 8) | frame[3]) != answered.Start)
                 return;
 
-            short[] values = function == 3 ? registerValues(frame, 3, answered.Count) : answered.Values;
+            short[] values = function == 3 ? ModBus.RegisterValues(frame, 3, answered.Count) : answered.Values;
             var registers = new Dictionary<short, double>();
             for (int i = 0; i < answered.Count; i++)
                 registers[(short)(answered.Start + i)] = values[i];
@@ -136,14 +136,6 @@ namespace BACDoor.Datalogging
                 Values = registers,
                 DateTime = DateTime.Now
             });
-        }
-
-        private static short[] registerValues(byte[] frame, int offset, int count)
-        {
-            var values = new short[count];
-            for (int i = 0; i < count; i++)
-                values[i] = (short)((frame[offset + 2 * i] << 8) | frame[offset + 2 * i + 1]);
-            return values;
         }
 
         private void setLock(bool isLocked)

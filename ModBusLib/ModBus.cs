@@ -63,8 +63,7 @@ namespace ModBusLib
             if (reply[2] != 2 * registers)
                 return fail(new ModBusCommErrorArgs());
 
-            for (int i = 0; i < registers; i++)
-                values[i] = (short)((reply[3 + 2 * i] << 8) | reply[4 + 2 * i]);
+            Array.Copy(RegisterValues(reply, 3, registers), values, registers);
             return true;
         }
 
@@ -137,6 +136,17 @@ namespace ModBusLib
         public static bool CrcHolds(IList<byte> frame, int length)
         {
             return Crc(frame, length - 2) == (ushort)(frame[length - 2] | (frame[length - 1] << 8));
+        }
+
+        /// <summary>
+        /// The count register values that stand in the frame from offset, high byte first.
+        /// </summary>
+        public static short[] RegisterValues(IList<byte> frame, int offset, int count)
+        {
+            var values = new short[count];
+            for (int i = 0; i < count; i++)
+                values[i] = (short)((frame[offset + 2 * i] << 8) | frame[offset + 2 * i + 1]);
+            return values;
         }
 
         /// <summary>
