@@ -368,6 +368,8 @@ namespace CANLib
 
 
                     reply_received = CAN.GetDataBySDOExpedited(node_id, 0x100A, 0, out reply_ref);
+                    if (!reply_received)
+                        ExitCleanly("Error: Failed reading 0x100A for the boot loader password");
                     UInt16[] pw = new UInt16[4];
 
                     // The password is built from the 32-bit value of 0x100A. It is split into two
@@ -596,7 +598,7 @@ namespace CANLib
                 while (true)
                 {
                     // Percentage is from 5% - 100%
-                    double linePercent = (lineNumber++) * 1.0 / (ehex.hex.DocumentNodes.Length * 1.0);
+                    double linePercent = lineNumber * 1.0 / (ehex.hex.DocumentNodes.Length * 1.0);
                     double calcPercent = 5.0 + (linePercent * 95);
                     _percentage((int)(calcPercent));
 
@@ -612,6 +614,7 @@ namespace CANLib
 
                     errorCounter--;
                 }
+                lineNumber++;
 
 
                 // Now check the flash status to make sure it is still just programming, if not, there is an issue.

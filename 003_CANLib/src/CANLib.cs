@@ -74,18 +74,17 @@ namespace CANLib
             return false;
         }
 
-        public void Initialize(byte handle)
+        public Boolean Initialize(byte handle)
         {
             Handle = handle;
-            Initialize();
+            return Initialize();
         }
 
         public event EventHandler CANCommEvent;
 
         protected void OnCANCommActivity(EventArgs e)
         {
-            if (CANCommEvent != null)
-                CANCommEvent(this, e);
+            CANCommEvent?.Invoke(this, e);
         }
 
         /// <summary>
@@ -101,8 +100,8 @@ namespace CANLib
 
             if (stsResult == TPCANStatus.PCAN_ERROR_OK)
             {
-                data = new byte[CANMsg.DATA.Length];
-                for (int i = 0; i < CANMsg.DATA.Length; ++i)
+                data = new byte[CANMsg.LEN];
+                for (int i = 0; i < CANMsg.LEN; ++i)
                 {
                     OnCANCommActivity(new CANCommEventArgs() { commByte = CANMsg.DATA[i], txByte = false });
                     data[i] = CANMsg.DATA[i];
@@ -221,7 +220,8 @@ namespace CANLib
             // The 50 ms pause gives the node time to reply before the queue is emptied once. A
             // later reply is missed.
             Thread.Sleep(50);
-            success = ReadMessageQueue(out reply, index, subIndex);
+            // An abort (0x80) for the same index and subindex is a rejection, not a confirmation.
+            success = ReadMessageQueue(out reply, index, subIndex) && reply.DATA[0] == 0x60;
 
             return (success);
         }
@@ -257,11 +257,11 @@ namespace CANLib
 
             data[0] = 0;
             // The subindex is compared as well, so a reply for a different entry of the same
-            // object is rejected.
+            // object is rejected, and so is any reply that is not an upload response (an abort).
             int index_msg = (reply.DATA[2] << 8) | (reply.DATA[1]);
             error = reply.DATA[3];
 
-            if ((index_msg != index) || (error != subIndex))
+            if ((index_msg != index) || (error != subIndex) || ((reply.DATA[0] & 0xE0) != 0x40))
             {
                 return (false);
             }
@@ -297,6 +297,9 @@ namespace CANLib
             if (syncRunning)
                 return;
 
+            // The flag is set before the thread starts, so a StopSync that follows at once always
+            // ends the loop after at most one more SYNC.
+            syncRunning = true;
             syncthread = new Thread(RunSyncThread);
             syncthread.IsBackground = true;
             syncthread.Start();
@@ -304,9 +307,6 @@ namespace CANLib
 
         private void RunSyncThread()
         {
-            // The flag is set inside the thread, so StopSync clearing it ends the loop after at
-            // most one more SYNC.
-            syncRunning = true;
             while (syncRunning)
             {
                 WriteSync();

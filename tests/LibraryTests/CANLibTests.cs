@@ -74,6 +74,10 @@ namespace LibraryTests
             Assert.Equal(-1234, (short)data[0]);
             Assert.True(activity > 0);
 
+            // The application node answers both with an SDO abort: object 0x1F57 is not its own.
+            Assert.False(can.SendDataBySDOExpedited(NodeId, 0x1F57, 1, (byte)1));
+            Assert.False(can.GetDataBySDOExpedited(NodeId, 0x1F57, 1, out data));
+
             SimulatedBus.RemoveNode();
             Assert.False(can.GetDataBySDOExpedited(NodeId, 0x2002, 3, out data));
             can.Dispose();
