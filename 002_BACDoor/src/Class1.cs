@@ -1,18 +1,35 @@
+using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace BACDoor
 {
     public static class Authorization
     {
         //ordered collections
+        // Each password is kept only as a hash, set in the program's configuration
+        // ("PasswordHash.<user>"); a user with no hash there cannot log in.
         private static readonly Dictionary<string, string> _userPasswords = new Dictionary<string, string>
             {
-                {"Level1", "Level1"},
-                {"Level2", "Level2"},
-                {"Level3", "Level3"},
-                {"Level4", "Level4"},
+                {"Level1", ConfigurationManager.AppSettings["PasswordHash.Level1"]},
+                {"Level2", ConfigurationManager.AppSettings["PasswordHash.Level2"]},
+                {"Level3", ConfigurationManager.AppSettings["PasswordHash.Level3"]},
+                {"Level4", ConfigurationManager.AppSettings["PasswordHash.Level4"]},
             };
+
+        /// <summary>
+        /// PBKDF2 (SHA-256, 10000 rounds, salt "BACDoor/" + user) of the password, 32 bytes in Base64.
+        /// </summary>
+        private static string PasswordHash (string user, string pass)
+        {
+            using (var pbkdf2 = new Rfc2898DeriveBytes (pass, Encoding.UTF8.GetBytes ("BACDoor/" + user), 10000, HashAlgorithmName.SHA256))
+            {
+                return Convert.ToBase64String (pbkdf2.GetBytes (32));
+            }
+        }
 
         /// <summary>
         /// Authorize this user.
@@ -22,7 +39,7 @@ namespace BACDoor
         public static OpaqueAuthObject Authorize (string user, string pass)
         {
             // Unknown user or wrong password both throw, so callers cannot tell which one failed.
-            if (!_userPasswords.ContainsKey (user) || _userPasswords[user] != pass)
+            if (!_userPasswords.ContainsKey (user) || _userPasswords[user] != PasswordHash (user, pass ?? ""))
             {
                 throw new AuthorizationException ();
             }

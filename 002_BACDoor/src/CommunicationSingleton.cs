@@ -49,6 +49,11 @@ namespace BACDoor
         private static bool _analysisMode;
 
         /// <summary>
+        /// The protocol in use before analysis mode was turned on.
+        /// </summary>
+        private static CommunicationProtocolEnum _configuredProtocol;
+
+        /// <summary>
         /// Protected so that the only Modbus instance is the one in _singletons.
         /// </summary>
         protected CommunicationSingleton()
@@ -82,9 +87,9 @@ namespace BACDoor
         private ModbusTransactionTracker _tracker;
 
         /// <summary>
-        /// Clearing the flag closes and drops the current object only when analysis mode was on and
-        /// an object exists. Every other assignment, including setting it to false while it is
-        /// already false, switches the protocol to Analysis.
+        /// Turning it on switches the protocol to Analysis and keeps the configured one. Turning it
+        /// off closes and drops the current object and gives the configured protocol back. Setting
+        /// it to what it already is changes nothing.
         /// </summary>
         public static bool AnalysisMode
         {
@@ -96,11 +101,14 @@ namespace BACDoor
                     _theObject.Close();
                     _theObject = null;
                 }
-                else
+                else if (value && !_analysisMode)
                 {
+                    _configuredProtocol = CommunicationProtocol;
                     CommunicationProtocol = CommunicationProtocolEnum.Analysis;
                 }
 
+                if (!value && _analysisMode)
+                    CommunicationProtocol = _configuredProtocol;
                 _analysisMode = value;
             }
         }

@@ -558,7 +558,7 @@ namespace BACDoor
 		{
 			// A drop is refused when the data is not a parameter, or when the grid that raised the
 			// event is also the element under the pointer.
-			if (!e.Data.GetDataPresent("myFormat") || sender == e.Source)
+			if (!e.Data.GetDataPresent("myformat") || sender == e.Source)
 			{
 				e.Effects = DragDropEffects.None;
 			}

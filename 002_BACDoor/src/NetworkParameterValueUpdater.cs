@@ -108,12 +108,15 @@ namespace BACDoor
             List<Parameter> objList = ((IEnumerable<Parameter>) obj).ToList();
             try
             {
-                while (_updateThreadRunning)
+                // A thread that is no longer the poll thread (StartPoll ran again) ends, so two
+                // threads never poll side by side.
+                while (_updateThreadRunning && _updatingThread == Thread.CurrentThread)
                 {
                     // Sleeps before the first read, so the first poll result arrives after
                     // UpdateRateInMs.
                     Thread.Sleep(TimeSpan.FromMilliseconds(UpdateRateInMs));
-                    runUpdateEngine(objList);
+                    if (_updatingThread == Thread.CurrentThread)
+                        runUpdateEngine(objList);
                 }
             }
             catch (ThreadAbortException)

@@ -89,14 +89,13 @@ namespace BACDoor
         public override void Read(ushort start, ushort registers, short[] value)
         {
             // Addresses are parsed as numbers for every entry, so one unparsable address throws.
-            // Matches are taken in file order, not address order.
-            short[] valueArray = this.analysisList.Where(
-                g => double.Parse(g.Address) >= start && double.Parse(g.Address) < start + registers)
-                .Select(f => short.Parse(f.Value)).ToArray();
-
-            // Throws if more entries match than the target array holds; with fewer, the remaining
-            // slots keep their old values.
-            valueArray.CopyTo(value, 0);
+            // Each match goes to the slot of its address; a slot with no entry reads 0.
+            Array.Clear(value, 0, value.Length);
+            foreach (var f in this.analysisList.Where(
+                g => double.Parse(g.Address) >= start && double.Parse(g.Address) < start + registers))
+            {
+                value[(int)double.Parse(f.Address) - start] = short.Parse(f.Value);
+            }
 
             if (CommunicationActivityEvent != null)
             {

@@ -289,7 +289,9 @@ namespace BACDoor
                 };
 
             // The handler is static and takes everything from the sending engine, so it does not
-            // depend on which model subscribed.
+            // depend on which model subscribed. It is taken off first, so however many models are
+            // made it stays subscribed once.
+            PythonEngine.PythonEngine.AllScriptsDone -= EngineScriptDone;
             PythonEngine.PythonEngine.AllScriptsDone += EngineScriptDone;
         }
 

@@ -78,7 +78,17 @@ namespace ProgramTests
         [Fact]
         public void AnalysisModeReadsFromTheFileAndWritesChangeIt()
         {
-            string path = ParameterFile("<SerializableParameter><Address>3</Address><Value>-12</Value></SerializableParameter>");
+            string path = ParameterFile(
+                "<SerializableParameter><Address>5</Address><Value>8</Value></SerializableParameter>" +
+                "<SerializableParameter><Address>3</Address><Value>-12</Value></SerializableParameter>");
+            // Turning it off gives the configured link back; off while off changes nothing.
+            CommunicationSingleton.CommunicationProtocol = Protocol.Mock;
+            CommunicationSingleton.AnalysisMode = false;
+            Assert.Equal(Protocol.Mock, CommunicationSingleton.CommunicationProtocol);
+            CommunicationSingleton.AnalysisMode = true;
+            CommunicationSingleton.AnalysisMode = false;
+            Assert.Equal(Protocol.Mock, CommunicationSingleton.CommunicationProtocol);
+
             CommunicationSingleton.AnalysisMode = true;
             var link = CommunicationSingleton.Object();
             link.Open(path, null, null);
@@ -86,6 +96,9 @@ namespace ProgramTests
             Assert.Equal(-12, ReadOne(link, 3));
             link.Write(3, 1, new short[] { 9 });
             Assert.Equal(9, ReadOne(link, 3));
+            var block = new short[] { 1, 1, 1 };
+            link.Read(3, 3, block);
+            Assert.Equal(new short[] { 9, 0, 8 }, block);
             File.Delete(path);
         }
 
@@ -137,6 +150,32 @@ namespace ProgramTests
                 link.Close();
             }
             Assert.ThrowsAny<Exception>(() => updater.Read(new ObservableCollection<Parameter> { writable }));
+        }
+
+        [Fact]
+        public void StartingThePollAgainLeavesOnePollThread()
+        {
+            CommunicationSingleton.CommunicationProtocol = Protocol.Mock;
+            var link = CommunicationSingleton.Object();
+            link.Open("COM1", "9600", "1");
+            var parameter = NewParameter(1, false);
+            var reads = 0;
+            parameter.Value.PropertyChanged += (s, e) => { if (e.PropertyName == "Value") reads++; };
+            var updater = new NetworkParameterValueUpdater { UpdateRateInMs = 100 };
+            var parameters = new ObservableCollection<Parameter> { parameter };
+            try
+            {
+                updater.StartPoll(parameters);
+                updater.StartPoll(parameters);
+                System.Threading.Thread.Sleep(1000);
+                updater.StopPoll();
+
+                Assert.InRange(reads, 1, 14);
+            }
+            finally
+            {
+                link.Close();
+            }
         }
 
         [Fact]
