@@ -26,9 +26,9 @@ namespace BACDoor {
 
         public bool WriteParameterFile(string path) {
             var reader = new XmlSerializer(typeof(List<SerializableParameter>));
-            // The reader is never closed here, so the file stays open after this returns.
-            var file = new StreamReader(path);
-            var parameters = (List<SerializableParameter>)reader.Deserialize(file);
+            List<SerializableParameter> parameters;
+            using (var file = new StreamReader(path))
+                parameters = (List<SerializableParameter>)reader.Deserialize(file);
             var io = new short[1];
             foreach (var p in parameters) {
                 // A value that doesn't parse as a short throws out of this method instead of

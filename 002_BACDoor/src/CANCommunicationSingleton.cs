@@ -36,6 +36,8 @@ namespace BACDoor {
         }
 
         public override void Close() {
+            // Open subscribes again, so the handler is taken off here.
+            _can.CANCommEvent -= canCANCommEvent;
             _can.Dispose();
             IsOpen = false;
             OnOpenStatusChanged(this, new CommunicationStatusEventArgs { IsOpen = false });

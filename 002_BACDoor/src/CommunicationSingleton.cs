@@ -468,16 +468,17 @@ namespace BACDoor
         public override void WriteAndBlock(ushort start, ushort register, short[] value,
             ushort millisec)
         {
-            // The write phase tries up to 3 times, then falls through to the read-back even if
-            // every write failed.
+            // The write phase tries up to 3 times; when every write failed it throws instead of
+            // reading back.
             var retry = 0;
+            var written = false;
 
             lock (_locker)
             {
                 while (retry < 3)
                 {
                     retry++;
-                    if (_modBus.SendFc16(Address, start, 1, value))
+                    if (written = _modBus.SendFc16(Address, start, 1, value))
                     {
                         CommunciationTransactionEvent?.Invoke(this,
                             new CommunicationTransactionEventArgs
@@ -492,6 +493,8 @@ namespace BACDoor
                     }
                 }
 
+                if (!written)
+                    throw new CommunicationException("Failed to write parameter at address " + start);
                 retry = 0;
 
                 // Read-back polls up to 10 times, sleeping millisec/10 between tries (e.g. 500 ms

@@ -268,15 +268,14 @@ public void FileOpen() {
 						}
 						catch (Exception)
 						{
-							
+							// The outer catch logs it and reports the failure.
+							throw;
 						}
 						finally
 						{
 							Close();
 						}
 
-						// Also reached after a swallowed exception in the inner try, so success
-						// can follow a failed download.
 						success?.Invoke();
 					}
 					catch (Exception ex)

@@ -137,6 +137,7 @@ namespace BACDoor
             set
             {
                 FaultParameters.Clear();
+                HiddenParameters.Clear();
                 foreach (var fault in value.Where(g => g.FaultIndicator).Where(fault => fault != null))
                 {
                     FaultParameters.Add(new Parameter

@@ -125,8 +125,8 @@ namespace BACDoor
                 var item1 = NameRegisterDictionary.FirstOrDefault(i => index == i.Value.Address);
                 Channel1Selector.SelectedValue = item1.Key;
                 // Only channel 1's scale is used, because the trigger level is shown in channel 1
-                // units; a missing or unparsable scale gives 1.
-                temp = Single.TryParse(item1.Value.Scale, out fVal) ? fVal : 1;
+                // units; no parameter at that address, or a missing or unparsable scale, gives 1.
+                temp = item1.Value != null && Single.TryParse(item1.Value.Scale, out fVal) ? fVal : 1;
                 index = ScopeController.GetChannelAddress(1);
                 var item2 = NameRegisterDictionary.FirstOrDefault(i => index == i.Value.Address);
                 Channel2Selector.SelectedValue = item2.Key;
@@ -835,8 +835,7 @@ namespace BACDoor
                 // Converts time per division into time per sample: 1e-3 s per division with 1000
                 // samples gives 1e-5 s.
                 result *= (10.0 / ScopeController.GetSamplesPerTrigger());
-                // Called with no null check, so this throws when no handler is attached.
-                TimebaseChanged(result);
+                TimebaseChanged?.Invoke(result);
                 double timeSpan = ScopeController.GetSampleTimebase() * ScopeController.GetSamplesPerTrigger() / 10;
                 // The fields are rewritten from the controller's reported value, so the user sees
                 // the timebase actually in effect.
@@ -989,14 +988,15 @@ namespace BACDoor
         private void DataToFile(List<ScopeChannel> scopeChannels)
         {
             var outputData = new StringBuilder();
-            // Always writes 256 rows, the length of the default data; ElementAt throws if a
-            // channel has fewer points.
-            for (int i = 0; i < 256; i++)
+            // One row per sample of the longest channel; a channel with fewer points leaves its
+            // cell empty.
+            int rows = scopeChannels.Count == 0 ? 0 : scopeChannels.Max(c => c.Points.Count());
+            for (int i = 0; i < rows; i++)
             {
                 outputData.Append(String.Format("{0},", i));
                 foreach(var scopeChannel in scopeChannels)
                 {
-                    outputData.Append(String.Format("{0},", scopeChannel.Points.ElementAt(i).Y));
+                    outputData.Append(String.Format("{0},", i < scopeChannel.Points.Count() ? (object)scopeChannel.Points.ElementAt(i).Y : ""));
                 }
                 outputData.Append(Environment.NewLine);
             } 

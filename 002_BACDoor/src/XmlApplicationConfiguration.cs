@@ -83,16 +83,21 @@ namespace BACDoor {
             }
 
             // OpenOrCreate makes an empty file when none exists, so deserializing fails and the
-            // catch writes a fresh default dictionary.
+            // catch writes a fresh default dictionary. A file that has content but does not read
+            // is kept as it is, so its parameters are not lost.
             var readstream = new FileStream(NewFilePath, FileMode.OpenOrCreate);
             try {
                 Entity = (InternalAppEntity)serializer.Deserialize(readstream);
                 readstream.Close();
-            } catch (Exception) {
+            } catch (Exception e) {
+                var isNew = readstream.Length == 0;
                 // The stream must be closed before saveEntity reopens the same path for writing.
                 readstream.Close();
                 Entity = new InternalAppEntity();
-                saveEntity();
+                if (isNew)
+                    saveEntity();
+                else
+                    LoggerFactory.GetLogger(MethodBase.GetCurrentMethod().DeclaringType).ErrorFormat("The dictionary {0} could not be read and is left as it is: {1}", NewFilePath, e);
             }
             // layout
             serializer = new XmlSerializer(typeof(PresentationState));

@@ -40,6 +40,16 @@ namespace ProgramTests
             return value[0];
         }
 
+        static int ActivityOfOneRead(AbstractCommunicationSingleton link)
+        {
+            var events = 0;
+            EventHandler count = (s, e) => events++;
+            AbstractCommunicationSingleton.CommunicationActivityEvent += count;
+            ReadOne(link, 130);
+            AbstractCommunicationSingleton.CommunicationActivityEvent -= count;
+            return events;
+        }
+
         static string ParameterFile(string body)
         {
             string path = Path.GetTempFileName();
@@ -65,6 +75,12 @@ namespace ProgramTests
                 var value = new short[] { 42 };
                 link.WriteAndBlock(200, 1, value, 100);
                 Assert.Equal(42, ReadOne(link, 200));
+
+                // Closed and opened again, the link reports each byte once, as before.
+                var activity = ActivityOfOneRead(link);
+                link.Close();
+                link.Open("CAN", "250", NodeId.ToString());
+                Assert.Equal(activity, ActivityOfOneRead(link));
 
                 SimulatedBus.RemoveNode();
                 Assert.Throws<CommunicationException>(() => ReadOne(link, 130));
@@ -188,6 +204,8 @@ namespace ProgramTests
             try
             {
                 Assert.True(link.WriteParameterFile(path));
+                // The file is closed again: it opens for writing with no sharing.
+                new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
                 Assert.Equal(5, ReadOne(link, 10));
                 Assert.Equal(-6, ReadOne(link, 11));
 
@@ -240,6 +258,12 @@ namespace ProgramTests
             var saved = new XmlApplicationConfiguration().GetTabsFromConfiguration();
             Assert.Equal("Motor", saved[0].Name);
             Assert.Equal("Limits", saved[0].NestedTabs[0].GroupName);
+
+            // A dictionary that does not read is left as it is, not overwritten with an empty one.
+            File.WriteAllText(dictionary, "<InternalAppEntity><Parameters>");
+            Assert.Empty(new XmlApplicationConfiguration().GetParametersFromConfiguration());
+            Assert.Equal("<InternalAppEntity><Parameters>", File.ReadAllText(dictionary));
+            File.Delete(dictionary);
         }
     }
 }
