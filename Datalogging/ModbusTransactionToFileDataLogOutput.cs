@@ -257,6 +257,10 @@ namespace Datalogging
                                         sb.Append("none");
                                 }
                             }
+                            else
+                            {
+                                sb.Append(mbus[1]);
+                            }
                         }
                         else
                         {

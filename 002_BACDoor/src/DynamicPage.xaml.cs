@@ -82,10 +82,11 @@ namespace BACDoor
 					Temp_Write.IsEnabled = true;
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
 				Save_Write.IsEnabled = false;
 				Temp_Write.IsEnabled = false;
+				handleParameterReadException(ex);
 			}
 		}
 

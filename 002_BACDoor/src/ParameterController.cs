@@ -154,9 +154,7 @@ public void FileOpen() {
 						{
 							MessageBox.Show("Com Port not selected", "Error loading firmware", MessageBoxButton.OK, MessageBoxImage.Hand);
 							failure?.Invoke();
-							// The exception is caught below, so failure is invoked a second time
-							// on this path.
-							throw new NullReferenceException();
+							return;
 						}
 
 						// Reads four hex digits at offset 3 of the second hex line; a value up to
@@ -209,10 +207,11 @@ public void FileOpen() {
 						}
 						char* pstrPort;
 						// The native side takes an ANSI C string, so the port name is copied to
-						// unmanaged memory; this buffer is not freed here.
+						// unmanaged memory; it is freed once the port is closed or failed to open.
 						pstrPort = (char*)Marshal.StringToHGlobalAnsi(port).ToPointer(); //convert string to ANSI chars
 						if (InitComWithBaud(pstrPort, baudrate) == 0)
 						{
+							Marshal.FreeHGlobal((IntPtr)pstrPort);
 							MessageBox.Show("Can't open " + port, "Error loading firmware", MessageBoxButton.OK, MessageBoxImage.Hand);
 							failure?.Invoke();
 							return;
@@ -234,8 +233,8 @@ public void FileOpen() {
 							var count = 0;
 							foreach (var n in entity.hex.DocumentNodes)
 							{
-								// Each hex line gets its own unmanaged ANSI copy, and these copies
-								// are not freed in the loop.
+								// Each hex line gets its own unmanaged ANSI copy, freed once the
+								// line is written or has failed.
 								var buffer = (char*)Marshal.StringToHGlobalAnsi(n.InnerText).ToPointer();
 								//input data
 								Thread.Yield();
@@ -250,10 +249,12 @@ public void FileOpen() {
 									}
 									else
 									{
+										Marshal.FreeHGlobal((IntPtr)buffer);
 										failure?.Invoke();
 										return;
 									}
 								}
+								Marshal.FreeHGlobal((IntPtr)buffer);
 
 								count++;
 								// Progress is computed in integer math: with 400 lines, line 100
@@ -274,6 +275,7 @@ public void FileOpen() {
 						finally
 						{
 							Close();
+							Marshal.FreeHGlobal((IntPtr)pstrPort);
 						}
 
 						success?.Invoke();
@@ -341,7 +343,9 @@ public void FileOpen() {
 			var serializer = new XmlSerializer(typeof(List<SerializableParameter>));
 
 			//read parameters from file
-			var plist = (List<SerializableParameter>)serializer.Deserialize(new StreamReader(path));
+			List<SerializableParameter> plist;
+			using (var reader = new StreamReader(path))
+				plist = (List<SerializableParameter>)serializer.Deserialize(reader);
 
 			//sorted ascendingly based on the address to make writing to Inverter faster
 			plist.Sort((x, y) =>

@@ -157,6 +157,8 @@ namespace BACDoor
                     }
 
                     ParameterGroups[outerIndex].Name = string.IsNullOrEmpty(outerTab.Name) ? "Unnamed" : outerTab.Name;
+                    // Taken off first, so a reused group keeps one handler per tab.
+                    ParameterGroups[outerIndex].NameChanged -= outerTab.ChangeTabNameHandler;
                     ParameterGroups[outerIndex].NameChanged += outerTab.ChangeTabNameHandler;
                     var innerIndex = 0;
 
@@ -185,7 +187,8 @@ namespace BACDoor
                         }
 
                         var pg = ParameterGroups[outerIndex][innerIndex];
-                        pg.PropertyChanged += innerTab.GetNewGroupName;
+                        pg.PropertyChanged -= innerTab.GetNewGroupName;
+                    pg.PropertyChanged += innerTab.GetNewGroupName;
 
                         // Each call renumbers that layout list's Order values and refills the
                         // group's list, so Write, ReadOnly and Temp must be non-null.

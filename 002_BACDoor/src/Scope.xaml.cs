@@ -181,8 +181,8 @@ namespace BACDoor
 
         public void Dispose()
         {
-            // The polling thread only sees this flag at the end of a cycle, so Join waits at most
-            // one second and then returns even if the thread is still sleeping or blocked.
+            // The polling thread also sees this flag in its wait loops, so a hidden or untriggered
+            // scope ends within Join's one second.
             isTriggerThreadRunning = false;
             isTriggeredThread.Join(TimeSpan.FromSeconds(1));
         }
@@ -196,14 +196,16 @@ namespace BACDoor
                     // Loops until the controller reports a trigger and the link is open; while the
                     // control is hidden it stays in the inner sleep loop and does not poll the
                     // controller at all.
-                    while (!ScopeController.IsTriggered() || !CommunicationSingleton.Object().IsOpen)
+                    while ((!ScopeController.IsTriggered() || !CommunicationSingleton.Object().IsOpen) && isTriggerThreadRunning)
                     {
                         Thread.Sleep(100);
-                        while (!visible)
+                        while (!visible && isTriggerThreadRunning)
                         {
                             Thread.Sleep(100);
                         }
                     }
+                    if (!isTriggerThreadRunning)
+                        break;
                     // Re-reads the configuration on the UI thread, since the controller may have
                     // changed channel sources or trigger settings since the last read.
                     Dispatcher.BeginInvoke(new Action(InitScopeControls));
@@ -214,8 +216,7 @@ namespace BACDoor
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler(ClearArmedLight), new Object(), new Object[1]);
                     Thread.Sleep(100);
                     // Blocks until RedrawChart calls are.Set, so the next arm in Auto mode waits
-                    // for the captured traces to be drawn. The event starts signalled, so the
-                    // first capture does not wait here.
+                    // for the captured traces to be drawn.
                     are.WaitOne();
                     // normalTrigMode is true only when "Auto" is selected; in that mode the scope
                     // re-arms itself after each capture, otherwise the user must press Arm again.
@@ -224,8 +225,11 @@ namespace BACDoor
                         Arm();
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    // Logged, and a pause before the next round, so a failing link does not spin.
+                    LoggerFactory.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType).Error("Scope polling failed\n" + e);
+                    Thread.Sleep(100);
                 }
             } while (isTriggerThreadRunning);
         }
@@ -246,6 +250,9 @@ namespace BACDoor
                         AddLine(ScopeController.GetDatalogChannelValues(3), Brushes.Green);
                     }
 
+                    // Earlier redraws (the first signalled state, resizes) are forgotten, so the
+                    // polling thread waits for the redraw of this capture.
+                    are.Reset();
                     // RedrawChart touches WPF controls, so it must run on the dispatcher thread;
                     // from the polling thread it is queued instead.
                     if (Dispatcher.Thread == Thread.CurrentThread)
@@ -580,9 +587,8 @@ namespace BACDoor
                 return;
             }
             float result;
-            // Parsed with the invariant culture, so a comma decimal separator is not accepted
-            // here.
-            if (Single.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            // Parsed with the current culture, the one the level is shown in.
+            if (Single.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out result))
             {
                 TriggerLevelChanged(result);
             }
@@ -631,13 +637,14 @@ namespace BACDoor
         {
             try
             {
-                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler(SetArmedLight), new Object(), new Object[1]);
+                // The light turns green only once the controller took the arm command.
                 ScopeController.Arm();
+                Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler(SetArmedLight), new Object(), new Object[1]);
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                LoggerFactory.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType).Error("Arming the scope failed\n" + e);
             }
 
         }
@@ -982,7 +989,12 @@ namespace BACDoor
 
         private void ExportDataClick(object sender, RoutedEventArgs e)
         {
-            DataToFile(currentValues);
+            // Under the lock the polling thread refills the channels with, so no half-filled set
+            // is exported.
+            lock (this)
+            {
+                DataToFile(currentValues);
+            }
         }
 
         private void DataToFile(List<ScopeChannel> scopeChannels)

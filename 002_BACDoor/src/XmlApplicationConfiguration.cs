@@ -117,17 +117,18 @@ namespace BACDoor {
         }
         
 
-        private void saveEntity() {
+        private bool saveEntity() {
             TextWriter writer = null;
 
             var serializer = new XmlSerializer(typeof(InternalAppEntity));
             try {
                 writer = new StreamWriter(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + dictionaryFilePath, false);
                 serializer.Serialize(writer, Entity);
+                return true;
             } catch (Exception e) {
-                // Save errors are logged and swallowed, so callers never learn that the write
-                // failed.
+                // Save errors are logged and reported by the result.
                 LoggerFactory.GetLogger(MethodBase.GetCurrentMethod().DeclaringType).Error(e.ToString());
+                return false;
             } finally {
                 writer?.Close();
             }
@@ -164,7 +165,8 @@ namespace BACDoor {
         public void SaveParametersToConfiguration(List<SoldaLin.ParameterDescription> p) {
             // Replaces the whole parameter list and writes it to disk at once.
             Entity.Parameters = p;
-            saveEntity();
+            if (!saveEntity())
+                throw new IOException("The dictionary could not be saved");
         }
 
         public List<SoldaLin.ParameterDescription> GetParametersFromConfiguration() {
