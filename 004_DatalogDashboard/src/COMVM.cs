@@ -108,6 +108,10 @@ namespace DatalogDashboard
             {
                 this.Entity = null;
             }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         private void ActivityExpiredTimerElapsed(object sender, ElapsedEventArgs e)
@@ -352,6 +356,12 @@ namespace DatalogDashboard
 
         public void Dispose()
         {
+            // While connected, logging is undone as Connect does on closing: the log files close.
+            if (IsOpen)
+            {
+                DisableTransactionDatalogging();
+            }
+            activityExpiredTimer.Dispose();
             m.Close();
             if (thread != null)
             {
