@@ -96,10 +96,11 @@ namespace BACDoor
             get => _analysisMode;
             set
             {
-                if (!value && _analysisMode && _theObject != null)
+                if (!value && _analysisMode)
                 {
-                    _theObject.Close();
+                    _theObject?.Close();
                     _theObject = null;
+                    CommunicationProtocol = _configuredProtocol;
                 }
                 else if (value && !_analysisMode)
                 {
@@ -107,8 +108,6 @@ namespace BACDoor
                     CommunicationProtocol = CommunicationProtocolEnum.Analysis;
                 }
 
-                if (!value && _analysisMode)
-                    CommunicationProtocol = _configuredProtocol;
                 _analysisMode = value;
             }
         }
@@ -478,8 +477,9 @@ namespace BACDoor
                 while (retry < 3)
                 {
                     retry++;
-                    if (written = _modBus.SendFc16(Address, start, 1, value))
+                    if (_modBus.SendFc16(Address, start, 1, value))
                     {
+                        written = true;
                         CommunciationTransactionEvent?.Invoke(this,
                             new CommunicationTransactionEventArgs
                             {

@@ -188,7 +188,7 @@ namespace BACDoor
 
                         var pg = ParameterGroups[outerIndex][innerIndex];
                         pg.PropertyChanged -= innerTab.GetNewGroupName;
-                    pg.PropertyChanged += innerTab.GetNewGroupName;
+                        pg.PropertyChanged += innerTab.GetNewGroupName;
 
                         // Each call renumbers that layout list's Order values and refills the
                         // group's list, so Write, ReadOnly and Temp must be non-null.
