@@ -42,8 +42,9 @@ namespace ProgramTests
 
         static int ActivityOfOneRead(AbstractCommunicationSingleton link)
         {
+            // Received bytes only: the SYNC thread's frames are sent bytes and come at any time.
             var events = 0;
-            EventHandler count = (s, e) => events++;
+            EventHandler count = (s, e) => { if (!((CommunicationActivityEventArgs)e).txByte) events++; };
             AbstractCommunicationSingleton.CommunicationActivityEvent += count;
             ReadOne(link, 130);
             AbstractCommunicationSingleton.CommunicationActivityEvent -= count;
