@@ -13,7 +13,7 @@ namespace BACDoor
         /// Setting DialogResult closes a window opened with ShowDialog and returns true from that
         /// call.
         /// </summary>
-        private void Button_Click (object sender, RoutedEventArgs e)
+        private void OkButtonClick (object sender, RoutedEventArgs e)
         {
             DialogResult = true;
             Close ();

@@ -404,7 +404,7 @@ public void FileOpen() {
 			}.Start();
 		}
 
-		internal void SaveParameters2(Action start, Action success, Action<int> percentage, Action failure)
+		internal void SaveParametersAlternate(Action start, Action success, Action<int> percentage, Action failure)
 		{
 			if (!CommunicationSingleton.Object().IsOpen)
 			{

@@ -17,11 +17,10 @@ namespace BACDoor
     using log4net;
     using Microsoft.Win32;
 
-    public partial class Window1 : Window
+    public partial class TopLevelWindow : Window
     {
         /// <summary>
-        /// Unused in the code shown here; nothing in this class binds or handles these four
-        /// commands.
+        /// Nothing in this class binds or handles these four commands.
         /// </summary>
         public static RoutedCommand S1Command = new RoutedCommand();
         public static RoutedCommand S2Command = new RoutedCommand();
@@ -47,7 +46,7 @@ namespace BACDoor
         /// loaded before the scope receives its address dictionary, and the XAML controls must
         /// exist before any DataContext is set.
         /// </summary>
-        public Window1()
+        public TopLevelWindow()
         {
             try
             {
@@ -490,11 +489,11 @@ namespace BACDoor
             }
         }
 
-        private void SaveParameterClick2(object sender, RoutedEventArgs e)
+        private void SaveParameterAlternateClick(object sender, RoutedEventArgs e)
         {
             try
             {
-                this.pController.SaveParameters2(this.FileOperationStart, this.FromControllerSuccess, this.UpdateFileOperationPercentage, this.FromControllerFailure);
+                this.pController.SaveParametersAlternate(this.FileOperationStart, this.FromControllerSuccess, this.UpdateFileOperationPercentage, this.FromControllerFailure);
             }
             catch (Exception excp)
             {
@@ -736,7 +735,7 @@ namespace BACDoor
         /// <summary>
         /// Runs a Python script picked by the user and shows its output.
         /// </summary>
-        private void MenuItem_Click(object sender, RoutedEventArgs e)
+        private void RunScriptClick(object sender, RoutedEventArgs e)
         {
             CommandResults results = new CommandResults();
             PythonEngine.PythonEngine.OutputTextWriterRedirect = new TextBoxStreamWriter(results.CommandOutput);
