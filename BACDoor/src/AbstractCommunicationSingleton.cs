@@ -21,7 +21,7 @@ namespace BACDoor {
         
         public byte Address { get; set; }
         public static EventHandler CommunicationActivityEvent { get; set; }
-        public EventHandler CommunciationTransactionEvent { get; set; }
+        public EventHandler CommunicationTransactionEvent { get; set; }
         public EventHandler CommunicationErrorEvent { get; set; }
 
         public bool WriteParameterFile(string path) {

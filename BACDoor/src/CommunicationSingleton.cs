@@ -348,11 +348,11 @@ namespace BACDoor
                 // delegate type would become null and be lost, not moved.
                 if (_theObject != null)
                 {
-                    foreach (var l in _theObject.CommunciationTransactionEvent?.GetInvocationList() ??
+                    foreach (var l in _theObject.CommunicationTransactionEvent?.GetInvocationList() ??
                                       new Delegate[0])
                     {
-                        _theObject.CommunciationTransactionEvent -= l as EventHandler;
-                        communicationSingleton.CommunciationTransactionEvent += l as EventHandler;
+                        _theObject.CommunicationTransactionEvent -= l as EventHandler;
+                        communicationSingleton.CommunicationTransactionEvent += l as EventHandler;
                     }
 
                     foreach (var l in _theObject.CommunicationErrorEvent?.GetInvocationList() ??
@@ -412,7 +412,7 @@ namespace BACDoor
                     retry++;
                     if (_modBus.SendFc3(Address, start, registers, ref value))
                     {
-                        CommunciationTransactionEvent?.Invoke(this,
+                        CommunicationTransactionEvent?.Invoke(this,
                             new CommunicationTransactionEventArgs
                             {
                                 Address = Address,
@@ -441,7 +441,7 @@ namespace BACDoor
             lock (_locker)
             {
                 _modBus.SendFc16(Address, start, 1, value);
-                CommunciationTransactionEvent?.Invoke(this,
+                CommunicationTransactionEvent?.Invoke(this,
                     new CommunicationTransactionEventArgs
                     {
                         Address = Address,
@@ -480,7 +480,7 @@ namespace BACDoor
                     if (_modBus.SendFc16(Address, start, 1, value))
                     {
                         written = true;
-                        CommunciationTransactionEvent?.Invoke(this,
+                        CommunicationTransactionEvent?.Invoke(this,
                             new CommunicationTransactionEventArgs
                             {
                                 Address = Address,
@@ -557,7 +557,7 @@ namespace BACDoor
                     retry++;
                     if (_modBus.SendFc16(Address, start, register, value))
                     {
-                        CommunciationTransactionEvent?.Invoke(this,
+                        CommunicationTransactionEvent?.Invoke(this,
                             new CommunicationTransactionEventArgs
                             {
                                 Address = Address,

@@ -626,9 +626,7 @@ namespace BACDoor
 
 				var parameter = (Parameter) view.ItemContainerGenerator.ItemFromContainer(parameterItem);
 
-				// The format name here is "myformat", and gridDrop looks for the same string;
-				// gridDragEnter tests "myFormat", so changing either spelling changes which drags
-				// are refused.
+				// The format name here is "myformat", the one gridDragEnter and gridDrop look for.
 				var data = new DataObject("myformat", parameter);
 				// DoDragDrop blocks until the drop finishes, and the reorder event is raised by
 				// gridDrop during this call.

@@ -150,7 +150,7 @@ namespace BACDoor
 
         private static void modBusWriteParameter(Parameter p)
         {
-            var readvalue = new short[1];
+            var writevalue = new short[1];
             var communication = CommunicationSingleton.Object();
             if (!communication.IsOpen)
             {
@@ -165,8 +165,8 @@ namespace BACDoor
                 return;
             }
             // Value is truncated to 16 bits for the single register.
-            readvalue[0] = (short)p.Value.Value;
-            communication.Write((ushort)p.Description.Address, 1, readvalue);
+            writevalue[0] = (short)p.Value.Value;
+            communication.Write((ushort)p.Description.Address, 1, writevalue);
             
             
         }

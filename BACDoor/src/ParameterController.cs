@@ -639,9 +639,8 @@ public void FileOpen() {
 
 		public bool AnalyzeParameters()
 		{
-			var fileSelectValiation = RunFileDialogAction((s =>
-				CommunicationSingleton.Object().Open(s, null, null)),"Configuration files (*.xml)|*.xml|All files (*.*)|*.*");
-			return fileSelectValiation;
+			return RunFileDialogAction(s =>
+				CommunicationSingleton.Object().Open(s, null, null),"Configuration files (*.xml)|*.xml|All files (*.*)|*.*");
 		}
 	}
 }

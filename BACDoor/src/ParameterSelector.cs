@@ -78,14 +78,14 @@ namespace BACDoor
             }
 
             // Get data
-            var lisData = this.DataContext as IOrderedEnumerable<SoldaLin.ParameterDescription>;
-            if (lisData == null)
+            var listData = this.DataContext as IOrderedEnumerable<SoldaLin.ParameterDescription>;
+            if (listData == null)
             {
                 return;
             }
 
             // Search
-            var selected = lisData.FirstOrDefault(d => d.Name.ToLower()[0] == e.Key.ToString().ToLower()[0]);
+            var selected = listData.FirstOrDefault(d => d.Name.ToLower()[0] == e.Key.ToString().ToLower()[0]);
             if (selected == null)
             {
                 return;

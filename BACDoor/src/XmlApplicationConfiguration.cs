@@ -58,11 +58,11 @@ namespace BACDoor {
         }
         private string dictionaryFilePath {
             get {
-                var layoutFile = ConfigurationManager.AppSettings["ObjectDictionaryPath"];
-                if (string.IsNullOrEmpty(layoutFile)) {
-                    layoutFile = "SoldaLin.xml";
+                var dictionaryFile = ConfigurationManager.AppSettings["ObjectDictionaryPath"];
+                if (string.IsNullOrEmpty(dictionaryFile)) {
+                    dictionaryFile = "SoldaLin.xml";
                 }
-                return "\\" + layoutFile;
+                return "\\" + dictionaryFile;
             }
         }
         public XmlApplicationConfiguration() {

@@ -241,7 +241,6 @@ namespace CANLib
 
             WriteMessage((id + 0x600), message);
 
-            int error;
             TPCANMsg reply;
 
             foreach (byte b in message)
@@ -259,9 +258,9 @@ namespace CANLib
             // The subindex is compared as well, so a reply for a different entry of the same
             // object is rejected, and so is any reply that is not an upload response (an abort).
             int index_msg = (reply.DATA[2] << 8) | (reply.DATA[1]);
-            error = reply.DATA[3];
+            int subindex_msg = reply.DATA[3];
 
-            if ((index_msg != index) || (error != subIndex) || ((reply.DATA[0] & 0xE0) != 0x40))
+            if ((index_msg != index) || (subindex_msg != subIndex) || ((reply.DATA[0] & 0xE0) != 0x40))
             {
                 return (false);
             }

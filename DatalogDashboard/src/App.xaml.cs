@@ -16,27 +16,27 @@ namespace DatalogDashboard
 
         public void DisableEditing(object sender, EventArgs e)
         {
-            TextBox feedbackText = (TextBox) sender;
-            if (feedbackText == null)
+            TextBox sourceBox = (TextBox) sender;
+            if (sourceBox == null)
             {
                 return;
             }
 
-            feedbackText.Focusable = false;
-            feedbackText.Style = (Style) FindResource("HiddenTextBoxDisabled");
+            sourceBox.Focusable = false;
+            sourceBox.Style = (Style) FindResource("HiddenTextBoxDisabled");
         }
 
         public void EnableEditing(object sender, EventArgs e)
         {
-            TextBox feedbackText = (TextBox) sender;
-            if (feedbackText == null)
+            TextBox sourceBox = (TextBox) sender;
+            if (sourceBox == null)
             {
                 return;
             }
 
-            feedbackText.Style = (Style) FindResource("HiddenTextBoxEnabled");
-            feedbackText.Focusable = true;
-            feedbackText.Focus();
+            sourceBox.Style = (Style) FindResource("HiddenTextBoxEnabled");
+            sourceBox.Focusable = true;
+            sourceBox.Focus();
         }
     }
 }

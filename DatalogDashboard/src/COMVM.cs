@@ -59,13 +59,13 @@ namespace DatalogDashboard
             // refresh; ports gone from the system are removed, new ones appended.
             var systemPorts = SerialPort.GetPortNames().ToList();
             var removedItems = Ports.Where(port => !systemPorts.Contains(port)).ToList();
-            var exisitingPorts = Ports.Where(systemPorts.Contains).ToList();
-            exisitingPorts.ForEach(port => systemPorts.Remove(port));
+            var existingPorts = Ports.Where(systemPorts.Contains).ToList();
+            existingPorts.ForEach(port => systemPorts.Remove(port));
             removedItems.ForEach(f => { Ports.Remove(f); });
             systemPorts.ForEach(Ports.Add);
         }
 
-        private mbus m = new mbus();
+        private mbus modbus = new mbus();
 
         private RelayCommand connectCommand;
 
@@ -90,7 +90,7 @@ namespace DatalogDashboard
             Ports = new ObservableCollection<string>();
             InitializePortSelector();
             connectCommand = new RelayCommand(DoConnectCommand);
-            m.ModbusStatusEvent += m_ModbusStatusEvent;
+            modbus.ModbusStatusEvent += OnModbusStatusEvent;
             // Activity flags stay lit for 100 ms after the last byte, then the timer clears both.
             activityExpiredTimer = new Timer(100.0);
             activityExpiredTimer.Elapsed += ActivityExpiredTimerElapsed;
@@ -121,7 +121,7 @@ namespace DatalogDashboard
             TxActivity = false;
         }
 
-        private void m_ModbusStatusEvent(object sender, EventArgs e)
+        private void OnModbusStatusEvent(object sender, EventArgs e)
         {
             ModBusStatusEventArgs statusEvent = (ModBusStatusEventArgs) e;
             if (statusEvent != null && statusEvent.IsOpen)
@@ -153,14 +153,13 @@ namespace DatalogDashboard
 
             if (!IsOpen)
             {
-                // The third argument is passed through to ModBus.Open as its address parameter,
-                // here 8.
-                m.Open(SelectedPort, baud, 8, Parity.None, StopBits.One);
+                // 8 data bits, no parity, one stop bit.
+                modbus.Open(SelectedPort, baud, 8, Parity.None, StopBits.One);
                 this.EnableTransactionDatalogging();
             }
             else
             {
-                m.Close();
+                modbus.Close();
                 this.DisableTransactionDatalogging();
             }
         }
@@ -170,8 +169,8 @@ namespace DatalogDashboard
             // Must undo every subscription made when logging started; otherwise a reconnect builds
             // a fresh tracker and logger while the old ones still receive bytes.
             tracker.SnifferLockChanged -= this.UpdateLockStatus;
-            m.ModbusCommEvent -= this.OnModbusCommEvent;
-            m.ModbusCommEvent -= tracker.HandleModbusCommEvent;
+            modbus.ModbusCommEvent -= this.OnModbusCommEvent;
+            modbus.ModbusCommEvent -= tracker.HandleModbusCommEvent;
             tracker.ModbusTransactionCompleted -= logger.HandleModbusTransactionEvent;
             logger.CloseChannels();
             if (thread != null)
@@ -267,8 +266,8 @@ namespace DatalogDashboard
             tracker.SnifferLockChanged += this.UpdateLockStatus;
             // The activity handler is attached before the tracker, so the indicators update ahead
             // of transaction tracking for each byte.
-            m.ModbusCommEvent += this.OnModbusCommEvent;
-            m.ModbusCommEvent += tracker.HandleModbusCommEvent;
+            modbus.ModbusCommEvent += this.OnModbusCommEvent;
+            modbus.ModbusCommEvent += tracker.HandleModbusCommEvent;
             tracker.ModbusTransactionCompleted += logger.HandleModbusTransactionEvent;
             ModbusTransactionToFileDataLogOutput fileLogger =
                 new ModbusTransactionToFileDataLogOutput(lookup, 300d);
@@ -278,7 +277,7 @@ namespace DatalogDashboard
             // restarted.
             if (thread == null)
             {
-                thread = new DatalogSnifferThread(m);
+                thread = new DatalogSnifferThread(modbus);
             }
 
             thread.Start();
@@ -362,7 +361,7 @@ namespace DatalogDashboard
                 DisableTransactionDatalogging();
             }
             activityExpiredTimer.Dispose();
-            m.Close();
+            modbus.Close();
             if (thread != null)
             {
                 thread.Stop();

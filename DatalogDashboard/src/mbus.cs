@@ -12,12 +12,12 @@ namespace DatalogDashboard
     /// </summary>
     internal class mbus : ISniffable
     {
-        private readonly ModBusLib.ModBus m = new ModBusLib.ModBus();
+        private readonly ModBusLib.ModBus modbus = new ModBusLib.ModBus();
 
         public mbus()
         {
-            m.ModbusCommEvent += OnModbusCommEvent;
-            m.OpenStatusChanged += OnOpenStatusChanged;
+            modbus.ModbusCommEvent += OnModbusCommEvent;
+            modbus.OpenStatusChanged += OnOpenStatusChanged;
         }
 
         private void OnOpenStatusChanged(object sender, EventArgs e)
@@ -33,12 +33,12 @@ namespace DatalogDashboard
         /// </summary>
         public void Sniff()
         {
-            m.DataSniff();
+            modbus.DataSniff();
         }
 
-        public void Open(string selectedPort, int baud, int address, Parity parity, StopBits stopBits)
+        public void Open(string selectedPort, int baud, int dataBits, Parity parity, StopBits stopBits)
         {
-            m.Open(selectedPort, baud, address, parity, stopBits);
+            modbus.Open(selectedPort, baud, dataBits, parity, stopBits);
         }
 
         private void OnModbusCommEvent(object sender, EventArgs e)
@@ -58,7 +58,7 @@ namespace DatalogDashboard
 
         public void Close()
         {
-            m.Close();
+            modbus.Close();
         }
 
         public event EventHandler<EventArgs> ModbusStatusEvent;

@@ -16,13 +16,13 @@ namespace EHXDecoder
             // open for writing.
             FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             var encodedDataSerializer = new XmlSerializer(typeof(EhxEntity));
-            var XmlSerializer = new XmlSerializer(typeof(EhexDataEntity));
+            var dataSerializer = new XmlSerializer(typeof(EhexDataEntity));
             try
             {
                 var encodedData = (EhxEntity)encodedDataSerializer.Deserialize(fileStream);
                 using (var stringReader = new StringReader(encodedData.DecodedData))
                 {
-                    return (EhexDataEntity)XmlSerializer.Deserialize(stringReader);
+                    return (EhexDataEntity)dataSerializer.Deserialize(stringReader);
                 }
             }
             finally {
@@ -38,13 +38,13 @@ namespace EHXDecoder
         public static EhexDataEntity DecodeEHXFile(Stream stream)
         {
             var encodedDataSerializer = new XmlSerializer(typeof(EhxEntity));
-            var XmlSerializer = new XmlSerializer(typeof(EhexDataEntity));
+            var dataSerializer = new XmlSerializer(typeof(EhexDataEntity));
             try
             {
                 var encodedData = (EhxEntity)encodedDataSerializer.Deserialize(stream);
                 using (var stringReader = new StringReader(encodedData.DecodedData))
                 {
-                    return (EhexDataEntity)XmlSerializer.Deserialize(stringReader);
+                    return (EhexDataEntity)dataSerializer.Deserialize(stringReader);
                 }
             }
             finally

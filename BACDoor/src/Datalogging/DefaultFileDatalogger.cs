@@ -19,14 +19,14 @@ namespace BACDoor.Datalogging
         {
             link = CommunicationSingleton.Object();
             output = CommunicationSingleton.CreateFileDataLogOutput(link);
-            link.CommunciationTransactionEvent += logTransaction;
+            link.CommunicationTransactionEvent += logTransaction;
             IsLocked = true;
         }
 
         public void StopDataLog()
         {
             if (link != null)
-                link.CommunciationTransactionEvent -= logTransaction;
+                link.CommunicationTransactionEvent -= logTransaction;
             output?.Close();
             IsLocked = false;
         }
