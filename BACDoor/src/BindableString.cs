@@ -1,9 +1,3 @@
-#region
-
-
-
-#endregion
-
 namespace BACDoor
 {
     /// <summary>

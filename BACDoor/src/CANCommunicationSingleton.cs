@@ -46,8 +46,8 @@ namespace BACDoor {
         public override void WriteOnce(ushort start, ushort register, short[] value) {
             // Maps a flat register number to an object index and 1-based subindex, 64 per index:
             // e.g. 130 gives 0x2002, subindex 3.
-            var MajorIndex = (int)start / 64 + 0x2000;
-            var MinorIndex = (int)start % 64 + 1;
+            var MajorIndex = start / 64 + 0x2000;
+            var MinorIndex = start % 64 + 1;
 
             if (!_can.SendDataBySDOExpedited(_nodeId, MajorIndex, MinorIndex, value[0])) 
                 throw new CommunicationException("CAN.SendDataBySDOExpedited failed");
@@ -56,8 +56,8 @@ namespace BACDoor {
         public override void Read(ushort start, ushort registers, short[] value) {
             // The lock is static, so reads and writes from every instance are serialized.
             lock (_locker) {
-                var MajorIndex = (int)start / 64 + 0x2000;
-                var MinorIndex = (int)start % 64 + 1;
+                var MajorIndex = start / 64 + 0x2000;
+                var MinorIndex = start % 64 + 1;
 
                 int[] NewValue;
                 if (!_can.GetDataBySDOExpedited(_nodeId, MajorIndex, MinorIndex, out NewValue)) 

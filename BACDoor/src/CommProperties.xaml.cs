@@ -165,7 +165,7 @@ namespace BACDoor
         /// </summary>
         private void AddressTextBox_KeyUp(object sender, KeyEventArgs e)
         {
-            if ((e.Key == Key.Return) || (e.Key == Key.Return))
+            if (e.Key == Key.Return)
             {
                 // Pushes the typed address into the model first; otherwise the binding updates
                 // only on focus loss and the old address would be used.

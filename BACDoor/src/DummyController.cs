@@ -25,7 +25,7 @@ namespace BACDoor {
         }
 
         public int GetSamplesPerTrigger() {
-            return 256;
+            return Constants.DatalogSize;
         }
 
         public int GetTriggerType() {

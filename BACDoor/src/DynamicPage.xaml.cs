@@ -1111,7 +1111,7 @@ namespace BACDoor
 			if (label != null)
 			{
 				var cm = label.ContextMenu;
-				var be = label?.GetBindingExpression(ContentControl.ContentProperty);
+				var be = label.GetBindingExpression(ContentControl.ContentProperty);
 				if (be == null)
 				{
 					return;

@@ -47,7 +47,7 @@ namespace BACDoor
                     // Abort ends the loop; the abort is rethrown at the catch end anyway.
                     _threadRunning = false;
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                 }
             } while (_threadRunning);

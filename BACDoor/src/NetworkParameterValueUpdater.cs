@@ -73,7 +73,7 @@ namespace BACDoor
             {
                 _watchdogWriteThreadRunning = false;
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
         }

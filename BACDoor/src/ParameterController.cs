@@ -42,7 +42,8 @@ namespace BACDoor
 		[DllImport("ASIBootLoader.dll")]
 		private static extern int InitializeDownLoad();
 
-public void FileOpen() {
+		public void FileOpen()
+		{
 			var dialog = new OpenFileDialog {Filter = "ASI files (*.asi)|*.asi|All files (*.*)|*.*"};
 			var result= dialog.ShowDialog();
 			try
@@ -205,10 +206,9 @@ public void FileOpen() {
 							failure?.Invoke();
 							return;
 						}
-						char* pstrPort;
 						// The native side takes an ANSI C string, so the port name is copied to
 						// unmanaged memory; it is freed once the port is closed or failed to open.
-						pstrPort = (char*)Marshal.StringToHGlobalAnsi(port).ToPointer(); //convert string to ANSI chars
+						var pstrPort = (char*)Marshal.StringToHGlobalAnsi(port).ToPointer(); //convert string to ANSI chars
 						if (InitComWithBaud(pstrPort, baudrate) == 0)
 						{
 							Marshal.FreeHGlobal((IntPtr)pstrPort);
@@ -267,11 +267,6 @@ public void FileOpen() {
 							CallRemoteReset();
 							Thread.Sleep(1000);
 						}
-						catch (Exception)
-						{
-							// The outer catch logs it and reports the failure.
-							throw;
-						}
 						finally
 						{
 							Close();
@@ -307,7 +302,7 @@ public void FileOpen() {
 			if (dialogResult != null && (bool)dialogResult)
 			{
 				start?.Invoke();
-				ParamsToFile2Block(dialog.FileName,success,percentage,failure,(short)0);
+				ParamsToFile2Block(dialog.FileName,success,percentage,failure,0);
 			}
 
 		}

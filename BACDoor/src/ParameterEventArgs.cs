@@ -1,7 +1,5 @@
 namespace BACDoor
 {
-    using BACDoor;
-
     /// <summary>
     /// Event args for state change requests
     /// </summary>

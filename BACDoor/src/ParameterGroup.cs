@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
-using static System.Windows.FrameworkPropertyMetadata;
 
 namespace BACDoor
 {

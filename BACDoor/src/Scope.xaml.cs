@@ -65,7 +65,7 @@ namespace BACDoor
             isTriggerThreadRunning = true;
             isTriggeredThread.Start();
 
-            chartCanvas.LayoutUpdated += new EventHandler(ChartCanvasLayoutUpdated);
+            chartCanvas.LayoutUpdated += ChartCanvasLayoutUpdated;
             // Reads the four default channels just added by InitializeDefaultData; the axis labels
             // take the trace colours.
             tbYMaxC1.Foreground = currentValues[0].LineColor;
@@ -80,7 +80,7 @@ namespace BACDoor
             Channel1Label.Foreground = currentValues[0].LineColor;
             Channel2Label.Foreground = currentValues[1].LineColor;
             Channel3Label.Foreground = currentValues[2].LineColor;
-            Channel4Label.Foreground = currentValues[3].LineColor; ;
+            Channel4Label.Foreground = currentValues[3].LineColor;
             armlight.Fill = Brushes.Red;
             InitScopeControls();
         }
@@ -212,7 +212,7 @@ namespace BACDoor
                     ThreadedRetrieveData();
                     // Runs after the datalog has been read out, so the write to the device follows
                     // the upload.
-                    CommunicationSingleton.Object().Write(507, 1, new Int16[] { 4 });
+                    CommunicationSingleton.Object().Write(Constants.TriggerArmAddress, 1, new Int16[] { 4 });
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler(ClearArmedLight), new Object(), new Object[1]);
                     Thread.Sleep(100);
                     // Blocks until RedrawChart calls are.Set, so the next arm in Auto mode waits

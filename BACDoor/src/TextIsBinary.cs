@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Windows.Controls;
 
 namespace BACDoor

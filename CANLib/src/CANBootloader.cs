@@ -662,9 +662,9 @@ namespace CANLib
             // Initiate a segmented SDO download
             int line_length = line.InnerText.Length;
 
-            byte_array[0] = (Byte)0x21;
-            byte_array[1] = (Byte)0x50;
-            byte_array[2] = (Byte)0x1F;
+            byte_array[0] = 0x21;
+            byte_array[1] = 0x50;
+            byte_array[2] = 0x1F;
             byte_array[3] = (Byte)(_paramFile ? 0x02 : 0x01);
             byte_array[4] = (Byte)(line_length);
             byte_array[5] = 0;

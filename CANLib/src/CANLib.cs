@@ -167,13 +167,8 @@ namespace CANLib
 
         public bool SendNetworkCommand(uint id, int command)
         {
-            bool success;
-
             // NMT frames use ID 0, with the command byte first and then the node ID.
-            success = WriteMessage(0, new byte[] { (byte)command, (byte)id });
-
-            return success;
-
+            return WriteMessage(0, new byte[] { (byte)command, (byte)id });
         }
 
         public bool SendDataBySDOExpedited(uint id, int index, int subIndex, byte data)

@@ -1,17 +1,12 @@
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
+using System;
 using System.Linq;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Markup;
-using System;
 
 namespace DatalogDashboard
 {
-    public partial class DynamicReader : UserControl, IComponentConnector, IStyleConnector
+    public partial class DynamicReader : UserControl
     {
         public DynamicReader()
         {
@@ -35,7 +30,6 @@ namespace DatalogDashboard
             if (bindingExpression == null)
             {
                 return;
-                
             }
 
             if (!(bindingExpression.DataItem is Parameter parameter))

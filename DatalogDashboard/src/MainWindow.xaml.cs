@@ -1,15 +1,8 @@
-using Charts.DatalogChart;
-using System;
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Markup;
 
 namespace DatalogDashboard
 {
-    public partial class MainWindow : Window, IComponentConnector
+    public partial class MainWindow : Window
     {
         public MainWindow()
         {
@@ -19,8 +12,7 @@ namespace DatalogDashboard
 
             if (comVM != null && parametersVM != null)
             {
-                comVM.OutputDelegate += new Action<Datalogging.ModbusLogTriplet>
-                    (parametersVM.UpdateParameterValues);
+                comVM.OutputDelegate += parametersVM.UpdateParameterValues;
             }
 
             if (comVM != null)

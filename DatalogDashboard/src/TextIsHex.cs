@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Windows.Controls;
-using System.Globalization;
 
 namespace DatalogDashboard
 {
