@@ -133,7 +133,7 @@ namespace CANLib
 
         /// <summary>
         /// Reads object 0x1F57:01 and stores the error code from byte 4 and the status bits from
-        /// byte 6. It returns 0 if no reply arrives within 1000 polls, or if the reply is not a
+        /// byte 6. It returns FAIL if no reply arrives within 1000 polls, or if the reply is not a
         /// 4-byte upload response (0x43) for that object.
         /// </summary>
         private int CheckFlashErrorStatus()
@@ -158,18 +158,18 @@ namespace CANLib
 
             if (!complete)
             {
-                return 0;
+                return Constants.FAIL;
             }
 
             if ((byte_reply_ref[0] != 0x43) || (byte_reply_ref[1] != 0x57) || (byte_reply_ref[2] != 0x1F) || (byte_reply_ref[3] != 0x01))
             {
-                return 0;
+                return Constants.FAIL;
             }
 
             flash_error_code = byte_reply_ref[4];
             flash_status_bits = byte_reply_ref[6];
 
-            return 1;
+            return Constants.SUCCESS;
         }
 
        
@@ -456,7 +456,7 @@ namespace CANLib
                 ExitCleanly("Error: Failed Latching Random Code!");
             }
 
-            if (CheckFlashErrorStatus() == 0)
+            if (CheckFlashErrorStatus() == Constants.FAIL)
             {
                 ExitCleanly("Error: Problem reading status of Random Number Latch");
             }
@@ -556,7 +556,7 @@ namespace CANLib
 
             // Let's double check the flash is actually unlocked, might be a fringe case, but since this is so important,
             // we'll add some belt and suspenders...
-            if (CheckFlashErrorStatus() == 0)
+            if (CheckFlashErrorStatus() == Constants.FAIL)
             {
                 ExitCleanly("Error: Problem reading Unlocked status of flash");
             }
@@ -573,11 +573,11 @@ namespace CANLib
 
             // Allow the Flash Erase enough time to complete... Could put a status DID check after this, since we should be able
             // to poll these all the time without any issues.
-            System.Threading.Tasks.Task.Delay(5000).Wait();
+            Task.Delay(5000).Wait();
 
             _percentage(5);
 
-            if (CheckFlashErrorStatus() == 0)
+            if (CheckFlashErrorStatus() == Constants.FAIL)
             {
                 ExitCleanly("Error: Problem with Flash erase operation.");
             }
@@ -621,7 +621,7 @@ namespace CANLib
                 // The last line is not checked here.
                 if (line.InnerText != ":00000001FF")
                 {
-                    if (CheckFlashErrorStatus() == 0)
+                    if (CheckFlashErrorStatus() == Constants.FAIL)
                     {
                         ExitCleanly("Error: Problem reading Flash status during programming.");
                     }
@@ -637,8 +637,8 @@ namespace CANLib
            
 
             // Check that the firmware burn finished successfully
-            System.Threading.Tasks.Task.Delay(500).Wait();
-            if (CheckFlashErrorStatus() == 0)
+            Task.Delay(500).Wait();
+            if (CheckFlashErrorStatus() == Constants.FAIL)
             {
                 ExitCleanly("Error: Problem reading Flash status after programming.");
             }

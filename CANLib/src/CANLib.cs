@@ -66,7 +66,7 @@ namespace CANLib
             uint condition;
 
             if (PCANBasic.GetValue(Handle, TPCANParameter.PCAN_CHANNEL_CONDITION, out condition, 4) == TPCANStatus.PCAN_ERROR_OK && condition == PCANBasic.PCAN_CHANNEL_AVAILABLE
-                && PCANBasic.Initialize(Handle, baudrate, TPCANType.PCAN_TYPE_ISA, (uint)0x100, 3) == TPCANStatus.PCAN_ERROR_OK)
+                && PCANBasic.Initialize(Handle, baudrate, TPCANType.PCAN_TYPE_ISA, 0x100, 3) == TPCANStatus.PCAN_ERROR_OK)
             {
                 return true;
             }
