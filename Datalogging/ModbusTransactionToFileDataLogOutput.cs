@@ -15,7 +15,7 @@ namespace Datalogging
         /// closes it for all.
         /// </summary>
         private static TextWriter tw;
-        private FileInfo f;
+        private FileInfo logFile;
         public Action<string, TextWriter> OutputDelegate { get; set; }
         /// <summary>
         /// Receives each value written to the log, named from the lookup.
@@ -77,12 +77,12 @@ namespace Datalogging
             if (tw == null)
             {
                 
-                    f = new FileInfo(
+                    logFile = new FileInfo(
                         Path.GetDirectoryName(Application.ExecutablePath)+"\\Ventrix_Datalog_" + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss")+".csv");
-                if (!f.Exists)
-                    tw = f.CreateText();
+                if (!logFile.Exists)
+                    tw = logFile.CreateText();
                 else
-                    tw = f.AppendText();
+                    tw = logFile.AppendText();
             }
 
             // The first 300 values are only buffered, to learn which controller and register pairs
@@ -205,16 +205,11 @@ namespace Datalogging
             var modbuses = backlog.Select(g => g.Modbus).Distinct();
             foreach (var modbus in modbuses)
             {
-                int bus = modbus;
-                // Bus and address are copied into locals so each query filters on the current loop
-                // value.
-                var addresses = backlog.Where(g => g.Modbus == bus).Select(g => g.Address).Distinct();
+                var addresses = backlog.Where(g => g.Modbus == modbus).Select(g => g.Address).Distinct();
                 foreach (var addr in addresses)
                 {
                     mailBoxes[modbus + ";" + addr] = new List<ModbusLogTriplet>();
-                    int add = addr;
-                    int controller = modbus;
-                    mailBoxes[modbus + ";" + addr].AddRange(backlog.Where(g => g.Address == add && g.Modbus == controller).OrderBy(g => g.DateTime));
+                    mailBoxes[modbus + ";" + addr].AddRange(backlog.Where(g => g.Address == addr && g.Modbus == modbus).OrderBy(g => g.DateTime));
                 }
 
             }
@@ -230,15 +225,15 @@ namespace Datalogging
                     sb.Append(";");
                     // Keys split into controller and register parts; register addresses contain no
                     // ';', so there are exactly two parts.
-                    var mbus = kvp.Key.Split(';');
+                    var keyParts = kvp.Key.Split(';');
                     sb.Append("C=>"); //Modbus Control Node Adress
-                    sb.Append(mbus[0] ?? "unknown");
+                    sb.Append(keyParts[0] ?? "unknown");
                     sb.Append(" ");
                     sb.Append("R=>"); //Modbus register
                     if (plookup != null)
                     {
                         int address;
-                        if (int.TryParse(mbus[1], out address))
+                        if (int.TryParse(keyParts[1], out address))
                         {
                             var pfind = plookup.FirstOrDefault(g => g.Address == address);
                             if (pfind != null)
@@ -259,17 +254,17 @@ namespace Datalogging
                             }
                             else
                             {
-                                sb.Append(mbus[1]);
+                                sb.Append(keyParts[1]);
                             }
                         }
                         else
                         {
-                            sb.Append(mbus[1] ?? "unknown");
+                            sb.Append(keyParts[1] ?? "unknown");
                         }
                     }
                     else
                     {
-                        sb.Append(mbus[1] ?? "unknown");
+                        sb.Append(keyParts[1] ?? "unknown");
                     }
 
                 }
