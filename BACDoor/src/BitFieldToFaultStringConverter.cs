@@ -12,11 +12,11 @@ namespace BACDoor
     /// </summary>
     public class BitFieldToFaultStringConverter : IValueConverter
     {
-        private readonly BitField bf;
+        private readonly BitField bitField;
 
         public BitFieldToFaultStringConverter(BitField bitField)
         {
-            this.bf = bitField;
+            this.bitField = bitField;
         }
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
@@ -28,11 +28,11 @@ namespace BACDoor
             var results = string.Empty;
             // Only the low 16 bits are examined, and never more bits than the bit field names.
             // With 0x0005 and at least three names, names 0 and 2 are listed.
-            while (walker < 16 && walker < this.bf.Count)
+            while (walker < 16 && walker < this.bitField.Count)
             {
                 if ((lvalue & 0x1) == 1)
                 {
-                    results += this.bf[walker] + Environment.NewLine;
+                    results += this.bitField[walker] + Environment.NewLine;
                 }
 
                 ++walker;

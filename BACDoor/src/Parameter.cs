@@ -47,11 +47,11 @@ namespace BACDoor
         }
 
         public int Value {
-            get => v;
+            get => rawValue;
             // Every set raises change events, including for Bits, even when the value is
             // unchanged.
             set {
-                this.v = value;
+                this.rawValue = value;
                 NotifyPropertyChanged("ScaledValue");
                 NotifyPropertyChanged("Value");
                 NotifyPropertyChanged("Bits");
@@ -59,7 +59,7 @@ namespace BACDoor
         }
 
         private readonly double scale;
-		private int v;
+		private int rawValue;
 
         private void NotifyPropertyChanged(string info)
         {

@@ -25,7 +25,7 @@ namespace BACDoor
             set;
         }
 
-        readonly AutoResetEvent are = new AutoResetEvent(true);
+        readonly AutoResetEvent chartRedrawn = new AutoResetEvent(true);
 
         SortedDictionary<String, ParameterDescription> nameRegisterDictionary;
         bool isTriggerThreadRunning = false;
@@ -112,7 +112,7 @@ namespace BACDoor
         /// </summary>
         public void InitScopeControls()
         {
-            float temp = 1;
+            float channel1Scale = 1;
             float fVal;
             double timeSpan;
             // Channel sources can only be shown once the parameter dictionary has been set; timing
@@ -126,7 +126,7 @@ namespace BACDoor
                 Channel1Selector.SelectedValue = item1.Key;
                 // Only channel 1's scale is used, because the trigger level is shown in channel 1
                 // units; no parameter at that address, or a missing or unparsable scale, gives 1.
-                temp = item1.Value != null && Single.TryParse(item1.Value.Scale, out fVal) ? fVal : 1;
+                channel1Scale = item1.Value != null && Single.TryParse(item1.Value.Scale, out fVal) ? fVal : 1;
                 index = ScopeController.GetChannelAddress(1);
                 var item2 = NameRegisterDictionary.FirstOrDefault(i => index == i.Value.Address);
                 Channel2Selector.SelectedValue = item2.Key;
@@ -150,7 +150,7 @@ namespace BACDoor
             // The mask is shown as 16-bit hex, so a value with bit 15 set appears as a 16-bit
             // two's-complement value.
             TriggerMask.Text = ((Int16)ScopeController.GetTriggerMask()).ToString("X");
-            TriggerLevel.Text = (ScopeController.GetTriggerLevel() / temp).ToString();
+            TriggerLevel.Text = (ScopeController.GetTriggerLevel() / channel1Scale).ToString();
         }
 
         public SortedDictionary<String, ParameterDescription> NameRegisterDictionary
@@ -215,9 +215,9 @@ namespace BACDoor
                     CommunicationSingleton.Object().Write(Constants.TriggerArmAddress, 1, new Int16[] { 4 });
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, new EventHandler(ClearArmedLight), new Object(), new Object[1]);
                     Thread.Sleep(100);
-                    // Blocks until RedrawChart calls are.Set, so the next arm in Auto mode waits
+                    // Blocks until RedrawChart calls chartRedrawn.Set, so the next arm in Auto mode waits
                     // for the captured traces to be drawn.
-                    are.WaitOne();
+                    chartRedrawn.WaitOne();
                     // normalTrigMode is true only when "Auto" is selected; in that mode the scope
                     // re-arms itself after each capture, otherwise the user must press Arm again.
                     if (normalTrigMode)
@@ -252,7 +252,7 @@ namespace BACDoor
 
                     // Earlier redraws (the first signalled state, resizes) are forgotten, so the
                     // polling thread waits for the redraw of this capture.
-                    are.Reset();
+                    chartRedrawn.Reset();
                     // RedrawChart touches WPF controls, so it must run on the dispatcher thread;
                     // from the polling thread it is queued instead.
                     if (Dispatcher.Thread == Thread.CurrentThread)
@@ -433,7 +433,7 @@ namespace BACDoor
             }
             // Signals the polling thread that a redraw has happened; every redraw sets it,
             // including resizes and user rescales.
-            are.Set();
+            chartRedrawn.Set();
         }
 
         private string GetChannelAxisLabel(Point translation, int channel)
@@ -517,10 +517,10 @@ namespace BACDoor
         {
             // Items are boxed KeyValuePair values, so a nullable cast is used; any other item type
             // gives an empty key.
-            var temp = e.AddedItems[0] as KeyValuePair<string, ParameterDescription>?;
-            if (temp != null)
+            var pair = e.AddedItems[0] as KeyValuePair<string, ParameterDescription>?;
+            if (pair != null)
             {
-                return ((KeyValuePair<string, ParameterDescription>)temp).Key;
+                return ((KeyValuePair<string, ParameterDescription>)pair).Key;
             }
             return string.Empty;
         }

@@ -7,7 +7,7 @@ namespace DatalogDashboard
     /// </summary>
     public class ParameterValue : INotifyPropertyChanged
     {
-        private int v;
+        private int rawValue;
 
         public ParameterValue()
             : this("1")
@@ -61,16 +61,16 @@ namespace DatalogDashboard
 
         public int Value
         {
-            get => v;
+            get => rawValue;
 
             set
             {
-                if (v == value)
+                if (rawValue == value)
                 {
                     return;
                 }
 
-                v = value;
+                rawValue = value;
                 // A raw change also changes the derived views, so those are notified as well.
                 NotifyPropertyChanged("ScaledValue");
                 NotifyPropertyChanged("Value");
