@@ -112,8 +112,8 @@ namespace BACDoor
 		/// <param name="e">The <see cref="KeyEventArgs"/> instance containing the event data.</param>
 		private void forceUpdate(object sender, KeyEventArgs e)
 		{
-			var binding = (TextBox)sender;
-			var bindingExpression = binding.GetBindingExpression(TextBox.TextProperty);
+			var textBox = (TextBox)sender;
+			var bindingExpression = textBox.GetBindingExpression(TextBox.TextProperty);
 		}
 
 		/// <summary>
@@ -913,18 +913,18 @@ namespace BACDoor
 		/// <param name="e">The <see cref="MouseEventArgs"/> instance containing the event data.</param>
 		private void valueMouseMove(object sender, MouseEventArgs e)
 		{
-			var view = sender as TextBox;
-			if (view == null)
+			var textBox = sender as TextBox;
+			if (textBox == null)
 			{
 				return;
 			}
-			var lineIndex = view.GetCharacterIndexFromPoint(e.GetPosition(view), true);
-			if (lineIndex == -1)
+			var charIndex = textBox.GetCharacterIndexFromPoint(e.GetPosition(textBox), true);
+			if (charIndex == -1)
 			{
 				return;
 			}
 
-			var be = BindingOperations.GetBindingExpression(view, TextBox.TextProperty);
+			var be = BindingOperations.GetBindingExpression(textBox, TextBox.TextProperty);
 			if (be == null)
 			{
 				return;
@@ -939,9 +939,9 @@ namespace BACDoor
 			// A bit-vector TextBox shows bit 15 as its first character, so character index i maps
 			// to bit 15 - i; index 0 reads BitField[15], index 15 reads BitField[0]. The Count
 			// check skips bits that have no name.
-			if ((param.Description.BitField != null) && (param.Description.BitField.Count > 15 - lineIndex))
+			if ((param.Description.BitField != null) && (param.Description.BitField.Count > 15 - charIndex))
 			{
-				view.ToolTip = param.Description.BitField[15 - lineIndex];
+				textBox.ToolTip = param.Description.BitField[15 - charIndex];
 			}
 		}
 

@@ -315,9 +315,9 @@ namespace BACDoor
                 return;
             }
 
-            object pendingExecution = be.DataItem;
+            object rowItem = be.DataItem;
 
-            RaiseDropEvent(pendingExecution as Parameter);
+            RaiseDropEvent(rowItem as Parameter);
         }
 
         private void AddParamClick(object sender, RoutedEventArgs e)
@@ -346,9 +346,9 @@ namespace BACDoor
             if (be == null)
                 return;
 
-            object pendingExecution = be.DataItem;
+            object rowItem = be.DataItem;
 
-            RaiseAddEvent(AccessEnumeration.R, pendingExecution as Parameter);
+            RaiseAddEvent(AccessEnumeration.R, rowItem as Parameter);
         }
 
         #endregion
