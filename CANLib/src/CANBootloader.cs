@@ -827,9 +827,9 @@ namespace CANLib
             return true;
         }
 
-        private static byte ord(char p0)
+        private static byte ord(char character)
         {
-            return (byte)p0;
+            return (byte)character;
         }
     }
 }
