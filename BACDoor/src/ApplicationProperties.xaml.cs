@@ -34,8 +34,7 @@ namespace BACDoor
         /// </summary>
         internal List<BindableString> GetExternals ()
         {
-            List<BindableString> externs = new List<BindableString> (Externals);
-            return externs;
+            return new List<BindableString> (Externals);
         }
         #endregion
     }

@@ -29,8 +29,7 @@ namespace BACDoor
             // event exists.
             AbstractCommunicationSingleton.CommunicationActivityEvent += HandleCommunicationActivityEvent;
 
-            AbstractCommunicationSingleton abstractCommunicationObject = CommunicationSingleton.Object();
-            abstractCommunicationObject.CommunicationErrorEvent += HandleCommErrorEvent;
+            CommunicationSingleton.Object().CommunicationErrorEvent += HandleCommErrorEvent;
         }
         /// <summary>
         /// Turn off the LED

@@ -9,14 +9,9 @@ namespace BACDoor {
     /// Interaction logic for DynamicAccordian.xaml
     /// </summary>
     public partial class DynamicAccordian  {
-        /// <summary>
-        /// The field is assigned both here and in the constructor, so one updater instance is
-        /// thrown away.
-        /// </summary>
         private readonly NetworkParameterValueUpdater Updater = new NetworkParameterValueUpdater();
         public DynamicAccordian() {
             InitializeComponent();
-            Updater = new NetworkParameterValueUpdater();
         }
 
         private void innerTabControl_Loaded(object sender, RoutedEventArgs e) {

@@ -50,8 +50,7 @@ namespace BACDoor
 			{
 				if (result != null && (bool) result)
 				{
-					var sFilename = dialog.FileName;
-					LoadObjectDictionary(sFilename);
+					LoadObjectDictionary(dialog.FileName);
 				}
 			}
 			catch (Exception)
@@ -618,8 +617,7 @@ namespace BACDoor
 			{
 				if (result != null && (bool)result)
 				{
-					var file = dialog.FileName;
-					action(file);
+					action(dialog.FileName);
 					return true;
 				}
 
